@@ -1,0 +1,12 @@
+# make test: builds the C stand-ins and every project, then runs every test under Xvfb.
+.PHONY: all stubs build test
+all: build
+
+stubs:
+	$(MAKE) -C stubs
+
+build: stubs
+	dotnet build SyncApp.slnx
+
+test: build
+	LD_LIBRARY_PATH=$(CURDIR)/stubs/bin MONO_IOMAP=all xvfb-run -a -s "-screen 0 1280x1024x24" dotnet test SyncApp.slnx --no-build
