@@ -1,0 +1,11 @@
+using System;
+
+namespace IXVOTO
+{
+    public class HIDException : Exception
+    {
+        public HIDException(string message) : base(message)
+        {
+        }
+    }
+}
