@@ -350,7 +350,7 @@ namespace SyncApp
                                             )
                                         {
                                             TripTrackerUsbStreamEnum stream = GetTripTrackerStreamEnum((SyncMessageEnum)msg.MessageType);
-                                            if (stream != TripTrackerUsbStreamEnum.Invalid)
+                                            if (stream != TripTrackerUsbStreamEnum.NotAStream)
                                             {
                                                 UpdateTransferDetails(stream, (msg.Body == null) ? 0 : msg.Body.Length, true, null);
                                             }
@@ -371,10 +371,10 @@ namespace SyncApp
                                                 BytesTransferred = 0,
                                                 ExpectedSize = DEVICE_FIRMWARE_UPDATE_WAIT_TIMER,
                                                 IsUpload = false,
-                                                Stream = TripTrackerUsbStreamEnum.Invalid
+                                                Stream = TripTrackerUsbStreamEnum.NotAStream
                                             };
 
-                                            UpdateTransferDetails(TripTrackerUsbStreamEnum.Invalid, 0, false, "GPS Log Book updated. Waiting for reset...");
+                                            UpdateTransferDetails(TripTrackerUsbStreamEnum.NotAStream, 0, false, "GPS Log Book updated. Waiting for reset...");
                                             //the server will acknowledge and then machine will disconnect.
                                             //The app will then update the firmware on the load and reset it again.
                                             _state = DeviceConnectionStateEnum.WaitingForReset;
@@ -394,7 +394,7 @@ namespace SyncApp
                                             // no stream, so raw data for either is rejected. The
                                             // throw leaves the message queued and resets the
                                             // server connection.
-                                            if ((stream == TripTrackerUsbStreamEnum.Synchronize) || (stream == TripTrackerUsbStreamEnum.Invalid))
+                                            if ((stream == TripTrackerUsbStreamEnum.Control) || (stream == TripTrackerUsbStreamEnum.NotAStream))
                                             {
                                                 throw new Exception("Invalid stream.");
                                             }
@@ -441,7 +441,7 @@ namespace SyncApp
                         }
                         else if (_TransferDetail.BytesTransferred < (DateTime.Now - _lastFirmwareUpdate.Value).TotalSeconds)
                         {
-                            UpdateTransferDetails(TripTrackerUsbStreamEnum.Invalid, 1, false, "");
+                            UpdateTransferDetails(TripTrackerUsbStreamEnum.NotAStream, 1, false, "");
                         }
                         
                         // Polls about twice a second so each one-second step is shown promptly;
@@ -480,7 +480,7 @@ namespace SyncApp
         private void SendDeviceMessage(byte messageType, byte[] body)
         {
             byte[] buffer = CreateMessage(messageType, body);
-            _device.Write(TripTrackerUsbStreamEnum.Synchronize, buffer, 0, buffer.Length);
+            _device.Write(TripTrackerUsbStreamEnum.Control, buffer, 0, buffer.Length);
         }
 
         private byte[] CreateMessage(byte messageType, byte[] messageBody)
@@ -565,7 +565,7 @@ namespace SyncApp
         {
             SendDeviceResetMessage();
 
-            _device.SetStreamEnabled(TripTrackerUsbStreamEnum.SerialData, true);
+            _device.SetStreamEnabled(TripTrackerUsbStreamEnum.Data, true);
             _device.StartReadingInputReports();
 
             // A new read thread is started only when none exists; StopDeviceReaders aborts the
@@ -594,13 +594,13 @@ namespace SyncApp
             switch (streamType)
             {
                 case SyncMessageEnum.DeviceData:
-                    return TripTrackerHidDevice.TripTrackerUsbStreamEnum.SerialData;
+                    return TripTrackerHidDevice.TripTrackerUsbStreamEnum.Data;
 
                 case SyncMessageEnum.ReservedData:
-                    return TripTrackerHidDevice.TripTrackerUsbStreamEnum.ServicePerformedData;
+                    return TripTrackerHidDevice.TripTrackerUsbStreamEnum.Reserved;
 
                 case SyncMessageEnum.DebugData:
-                    return TripTrackerHidDevice.TripTrackerUsbStreamEnum.DebuggingData;
+                    return TripTrackerHidDevice.TripTrackerUsbStreamEnum.Debug;
 
                 default:
                     throw new Exception(String.Format("Invalid Stream[{0}].", streamType));
@@ -1117,7 +1117,7 @@ namespace SyncApp
 
                     switch (stream)
                     {
-                        case TripTrackerUsbStreamEnum.Synchronize:
+                        case TripTrackerUsbStreamEnum.Control:
                             // One HID read may hold part of a framed message or several of them.
                             // Bytes accumulate here and complete messages are drained in a loop.
                             serialInputStream.Write(buffer, 0, cnt);
@@ -1135,15 +1135,15 @@ namespace SyncApp
 
                             break;
 
-                        case TripTrackerUsbStreamEnum.SerialData:
+                        case TripTrackerUsbStreamEnum.Data:
                             SendMessageToServer((byte)SyncMessageEnum.DeviceData, buffer, 0, cnt);
                             break;
 
-                        case TripTrackerUsbStreamEnum.ServicePerformedData:
+                        case TripTrackerUsbStreamEnum.Reserved:
                             SendMessageToServer((byte)SyncMessageEnum.ReservedData, buffer, 0, cnt);
                             break;
 
-                        case TripTrackerUsbStreamEnum.DebuggingData:
+                        case TripTrackerUsbStreamEnum.Debug:
                             SendMessageToServer((byte)SyncMessageEnum.DebugData, buffer, 0, cnt);
                             break;
 
@@ -1195,16 +1195,16 @@ namespace SyncApp
             switch (syncMessage)
             {
                 case SyncMessageEnum.DeviceData:
-                    return TripTrackerHidDeviceLinear.TripTrackerUsbStreamEnum.SerialData;
+                    return TripTrackerHidDeviceLinear.TripTrackerUsbStreamEnum.Data;
 
                 case SyncMessageEnum.ReservedData:
-                    return TripTrackerHidDeviceLinear.TripTrackerUsbStreamEnum.ServicePerformedData;
+                    return TripTrackerHidDeviceLinear.TripTrackerUsbStreamEnum.Reserved;
 
                 case SyncMessageEnum.DebugData:
-                    return TripTrackerHidDeviceLinear.TripTrackerUsbStreamEnum.DebuggingData;
+                    return TripTrackerHidDeviceLinear.TripTrackerUsbStreamEnum.Debug;
 
                 default:
-                    return TripTrackerHidDeviceLinear.TripTrackerUsbStreamEnum.Invalid;
+                    return TripTrackerHidDeviceLinear.TripTrackerUsbStreamEnum.NotAStream;
             }
         }
 

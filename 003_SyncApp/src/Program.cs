@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using SyncApp.UI;
 using System.Threading;
 using System.Diagnostics;
 using System.Configuration;

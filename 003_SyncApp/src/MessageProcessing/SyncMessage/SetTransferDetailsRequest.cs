@@ -1,6 +1,6 @@
 using System;
 using IXVOTO;
-using IXVOTO.TripTrackerHidDeviceLinear;
+using TripTrackerUsbStreamEnum = IXVOTO.TripTrackerHidDeviceLinear.TripTrackerUsbStreamEnum;
 
 namespace SyncApp.MessageProcessing.SyncMessage
 {
@@ -48,11 +48,11 @@ namespace SyncApp.MessageProcessing.SyncMessage
             switch (StreamType)
             {
                 case StreamTypeEnum.Data:
-                    return TripTrackerUsbStreamEnum.EHSTN_DATA;
+                    return TripTrackerUsbStreamEnum.Data;
                 case StreamTypeEnum.Reserved:
-                    return TripTrackerUsbStreamEnum.EHSTN_RESERVED;
+                    return TripTrackerUsbStreamEnum.Reserved;
                 case StreamTypeEnum.Debug:
-                    return TripTrackerUsbStreamEnum.EHSTN_DEBUG;
+                    return TripTrackerUsbStreamEnum.Debug;
                 // The casts above accept any byte, so values outside 1 to 3 are rejected only
                 // here.
                 default:

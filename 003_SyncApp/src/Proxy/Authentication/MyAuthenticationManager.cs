@@ -169,6 +169,7 @@ namespace SyncApp.Proxy.Authentication
             s_AuthenticationModules.Add(Authentication.NtlmAuth.Signature, new NtlmAuth());
             s_AuthenticationModules.Add(Authentication.DigestAuth.Signature, new DigestAuth());
             s_AuthenticationModules.Add(Authentication.BasicAuth.Signature, new BasicAuth());
+            s_AuthenticationModules.Add(Authentication.NegotiateAuth.Signature, new NegotiateAuth());
             lock (s_Credentials)
             {
                 GARNOTIA.Security.CredentialSet creds = new GARNOTIA.Security.CredentialSet(CREDENTIAL_PREFIX + "*");

@@ -1,0 +1,10 @@
+namespace SyncApp.Logging
+{
+    public enum LogLevel
+    {
+        Verbose,
+        Info,
+        Warning,
+        Error
+    }
+}
