@@ -1,0 +1,55 @@
+#!/bin/bash
+# Starts SyncApp on the current X display ($DISPLAY) with what it needs from stubs/:
+#   ./start.sh [-s|-d]      -s silent (no splash, no "already running" message), -d debug log windows
+# Builds first if anything is newer than the build. Stand-ins started here are stopped when SyncApp
+# exits; one that is already running (a second start) is used as it is.
+set -e
+cd "$(dirname "$0")"
+ROOT=$PWD
+APP=003_SyncApp/bin/Debug/net48/SyncApp.exe
+
+if [ -z "$DISPLAY" ]; then
+    echo "start.sh: no X display (DISPLAY is not set); see README, Start." >&2
+    exit 1
+fi
+
+if [ ! -f "$APP" ] || [ -n "$(find 00[123]_* -newer "$APP" -type f -not -path '*/bin/*' \
+        -not -path '*/obj/*' -print -quit)" ]; then
+    make build
+else
+    make -s stubs
+fi
+
+export LD_LIBRARY_PATH="$ROOT/stubs/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+export MONO_IOMAP=all
+
+# Stops what this script started, last first.
+STOP=()
+cleanup() {
+    for ((i = ${#STOP[@]} - 1; i >= 0; i--)); do eval "${STOP[i]}" >/dev/null 2>&1 || true; done
+}
+trap cleanup EXIT
+
+# TripTracker device emulator (stubs/triptracker.py) with one device plugged in. Plug or pull out
+# more while SyncApp runs with: python3 stubs/triptracker.py plug | unplug DEV | list
+if ! python3 stubs/triptracker.py list >/dev/null 2>&1; then
+    python3 stubs/triptracker.py --daemon >/dev/null &
+    STOP+=("python3 stubs/triptracker.py quit; kill $!")
+    for _ in $(seq 50); do python3 stubs/triptracker.py list >/dev/null 2>&1 && break; sleep 0.1; done
+    echo "Device plugged in: $(python3 stubs/triptracker.py plug | cut -d' ' -f2)"
+fi
+
+# --- START HOOKS: the stand-ins below are started here, each only if not already running, with
+# its stop command added to STOP; the settings (003_SyncApp/app.config) point at them. ---
+# sync server stand-in (localhost:48620, ServerName/ServerPort/UseSSL):
+# HTTP proxy stand-in (localhost:48621, the manual proxy settings):
+# update address (http://localhost:48622/, UpdateAddress and ProductWebsite):
+# --- END HOOKS ---
+
+# Started through a copy of mono named SyncApp, so that Process.GetProcessesByName("SyncApp")
+# finds a copy that is already running (every plain mono process is named mono-sgen).
+MONO=$(readlink -f "$(command -v mono)")
+if [ ! -x stubs/bin/SyncApp ] || [ "$MONO" -nt stubs/bin/SyncApp ]; then
+    mkdir -p stubs/bin && cp "$MONO" stubs/bin/SyncApp
+fi
+stubs/bin/SyncApp "$APP" "$@"
