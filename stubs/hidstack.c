@@ -35,6 +35,7 @@ static const GUID HID_GUID = { 0x4d1e55b2, 0xf16f, 0x11cf, { 0x88, 0xcb, 0x00, 0
 
 #define HBASE 0x40000000u
 #define MAXH 65536
+#define MAXW 16
 #define INVALID_HANDLE_VALUE ((void *)(intptr_t)-1)
 #define GENERIC_READ 0x80000000u
 #define GENERIC_WRITE 0x40000000u
@@ -69,10 +70,13 @@ typedef struct {
     int fd, connected;
     unsigned char *ring;                       /* input report buffer, oldest dropped when full */
     int ring_cap, ring_head, ring_count;
-    OVERLAPPED *rd_ov, *wr_ov;                 /* pending read and write */
+    OVERLAPPED *rd_ov;                         /* pending read */
     unsigned char *rd_buf;
     int rd_len;
-    pthread_t rd_thr, wr_thr;                  /* issuers, for CancelIo */
+    pthread_t rd_thr;                          /* its issuer, for CancelIo */
+    struct { OVERLAPPED *ov; pthread_t thr; uint32_t seq; } wr[MAXW];  /* pending writes */
+    int wr_n;
+    uint32_t wr_seq;
 } obj;
 
 static obj *tab[MAXH];
@@ -189,8 +193,17 @@ static int readn(int fd, void *buf, int n)
     return got;
 }
 
-/* One thread per connected handle: takes input reports ('I' + report) into the ring and write
-   acknowledgements ('A') from the device; at the end of the connection the device is gone. */
+/* Completes and removes pending write k. */
+static void end_write(obj *f, int k, uint32_t status, int n)
+{
+    complete(f->wr[k].ov, status, n);
+    memmove(&f->wr[k], &f->wr[k + 1], (f->wr_n - k - 1) * sizeof f->wr[0]);
+    f->wr_n--;
+}
+
+/* One thread per connected handle: takes input reports ('I' + report) into the ring and the
+   device's acknowledgements of written reports ('A' + sequence number); at the end of the
+   connection the device is gone. */
 static void *reader(void *arg)
 {
     obj *f = arg;
@@ -210,15 +223,18 @@ static void *reader(void *arg)
             }
             pthread_mutex_unlock(&mu);
         } else if (kind == 'A') {
+            uint32_t seq;
+            if (readn(f->fd, &seq, 4) != 4) break;
             pthread_mutex_lock(&mu);
-            if (f->wr_ov) { complete(f->wr_ov, 0, f->dev.outlen); f->wr_ov = NULL; }
+            for (int k = 0; k < f->wr_n; k++)
+                if (f->wr[k].seq == seq) { end_write(f, k, 0, f->dev.outlen); break; }
             pthread_mutex_unlock(&mu);
         } else break;
     }
     pthread_mutex_lock(&mu);
     f->connected = 0;
     if (f->rd_ov) { complete(f->rd_ov, STATUS_DEVICE_NOT_CONNECTED, 0); f->rd_ov = NULL; }
-    if (f->wr_ov) { complete(f->wr_ov, STATUS_DEVICE_NOT_CONNECTED, 0); f->wr_ov = NULL; }
+    while (f->wr_n) end_write(f, 0, STATUS_DEVICE_NOT_CONNECTED, 0);
     close(f->fd);
     f->fd = -1;
     free(f->ring);
@@ -318,7 +334,8 @@ int ReadFile(void *h, void *buf, uint32_t size, uint32_t *nread, OVERLAPPED *ov)
     return done ? 1 : fail(ERROR_IO_PENDING);
 }
 
-/* The report goes to the device at once; the write completes when the device takes it. */
+/* The report goes to the device at once ('W' + sequence number + report); the write completes
+   when the device acknowledges it. */
 int WriteFile(void *h, const void *buf, uint32_t size, uint32_t *nwritten, OVERLAPPED *ov)
 {
     (void)nwritten;
@@ -326,14 +343,24 @@ int WriteFile(void *h, const void *buf, uint32_t size, uint32_t *nwritten, OVERL
     obj *f = get(h, H_FILE);
     int err = !f ? ERROR_INVALID_HANDLE : !(f->access & GENERIC_WRITE) ? ERROR_ACCESS_DENIED
         : !ov ? ERROR_INVALID_PARAMETER : !f->connected ? ERROR_DEVICE_NOT_CONNECTED
-        : size != (uint32_t)f->dev.outlen ? ERROR_INVALID_PARAMETER : f->wr_ov ? ERROR_BUSY : 0;
-    if (!err && send(f->fd, buf, size, MSG_NOSIGNAL) != (ssize_t)size) err = ERROR_DEVICE_NOT_CONNECTED;
+        : size != (uint32_t)f->dev.outlen ? ERROR_INVALID_PARAMETER : f->wr_n == MAXW ? ERROR_BUSY : 0;
+    if (!err) {
+        unsigned char msg[5 + size];
+        uint32_t seq = ++f->wr_seq;
+        msg[0] = 'W';
+        memcpy(msg + 1, &seq, 4);
+        memcpy(msg + 5, buf, size);
+        if (send(f->fd, msg, sizeof msg, MSG_NOSIGNAL) != (ssize_t)sizeof msg) err = ERROR_DEVICE_NOT_CONNECTED;
+        else {
+            set_event(ov->hEvent, 0);
+            ov->Internal = STATUS_PENDING;
+            ov->InternalHigh = 0;
+            f->wr[f->wr_n].ov = ov;
+            f->wr[f->wr_n].thr = pthread_self();
+            f->wr[f->wr_n++].seq = seq;
+        }
+    }
     if (err) { pthread_mutex_unlock(&mu); return fail(err); }
-    set_event(ov->hEvent, 0);
-    ov->Internal = STATUS_PENDING;
-    ov->InternalHigh = 0;
-    f->wr_ov = ov;
-    f->wr_thr = pthread_self();
     pthread_mutex_unlock(&mu);
     return fail(ERROR_IO_PENDING);
 }
@@ -386,13 +413,15 @@ int GetOverlappedResult(void *h, OVERLAPPED *ov, int32_t *n, int wait)
                 : ERROR_DEVICE_NOT_CONNECTED);
 }
 
-/* Cancels the pending I/O of this handle that the calling thread started, as Windows does. */
+/* Cancels the pending I/O of this handle that the calling thread started, as Windows does (a
+   later acknowledgement of a cancelled write is ignored). */
 int CancelIo(void *h)
 {
     pthread_mutex_lock(&mu);
     obj *f = get(h, H_FILE);
     if (f && f->rd_ov && pthread_equal(f->rd_thr, pthread_self())) { complete(f->rd_ov, STATUS_CANCELLED, 0); f->rd_ov = NULL; }
-    if (f && f->wr_ov && pthread_equal(f->wr_thr, pthread_self())) { complete(f->wr_ov, STATUS_CANCELLED, 0); f->wr_ov = NULL; }
+    for (int k = f ? f->wr_n - 1 : -1; k >= 0; k--)
+        if (pthread_equal(f->wr[k].thr, pthread_self())) end_write(f, k, STATUS_CANCELLED, 0);
     pthread_mutex_unlock(&mu);
     return f ? 1 : fail(ERROR_INVALID_HANDLE);
 }
@@ -406,7 +435,7 @@ int CloseHandle(void *h)
     else if ((o = get(h, H_FILE))) {
         /* The slot stays (its reader thread may still use it) but the handle is no longer valid. */
         if (o->rd_ov) { complete(o->rd_ov, STATUS_CANCELLED, 0); o->rd_ov = NULL; }
-        if (o->wr_ov) { complete(o->wr_ov, STATUS_CANCELLED, 0); o->wr_ov = NULL; }
+        while (o->wr_n) end_write(o, 0, STATUS_CANCELLED, 0);
         if (o->fd >= 0) shutdown(o->fd, SHUT_RDWR);
         o->kind = H_CLOSED;
     }

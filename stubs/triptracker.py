@@ -18,23 +18,23 @@ Commands (one a line; answer "ok ..." or "err <reason>"; DEV is a device's path 
                          as many input reports as needed (INLEN-2 payload bytes each)
   msg DEV TYPE [HEX]     send the framed control message 02 'U' TYPE LEN BODY (TYPE as 17 or 0x11)
   rts DEV                send the ready-to-send handshake (a report with header byte 0)
-  stall DEV on|off       while on, the device takes no output reports (host writes time out)
+  stall DEV on|off       while on, the device drops output reports untaken (host writes time out)
   received DEV           "ok" and every output report received so far, in hex, space separated
   list                   "ok" and the plugged devices' paths, space separated
   quit                   unplug all and exit (also on end of stdin)
 
 Reports: byte 0 report id (0), byte 1 header (channel in bits 7-6, payload length in bits 5-0),
 then the payload. The device takes the control channel's framed messages 02 'U' type len body;
-it answers the reset (type 0x10) with a handshake and a version request (type 17) with a type-17
+it answers the reset (type 0x10) with a handshake after 0.1 s and a version request (type 17) with a type-17
 frame of 23 bytes: 16-byte serial number (MD5 of SERIAL), product id 0, hardware revision 1,
 firmware 1.2, parameter version 3, aiding data version 42 (2 bytes big-endian).
 
 Per device: DIR/<serial>.dev holds the device path, then "vid pid version inlen outlen"; DIR/
 <serial>.sock is a unix stream socket the HID stand-in connects to for each read/write handle.
-On it the host sends one byte (1 read, 2 write, 3 both) and gets 'H'; then the host sends output
-reports (OUTLEN bytes each) and the device answers each taken report with 'A', and sends input
-reports as 'I' + INLEN bytes on every connection opened for reading. Closing the connections is
-the unplug.
+On it the host sends one byte (1 read, 2 write, 3 both) and gets 'H'. Then the host sends output
+reports as 'W' + sequence number (4 bytes) + OUTLEN bytes; the device answers each report it
+takes with 'A' + its sequence number, and sends input reports as 'I' + INLEN bytes on every connection opened for reading.
+Closing the connections is the unplug.
 """
 import hashlib
 import os
@@ -94,9 +94,9 @@ class Device:
             if not data:
                 return self.drop(conn)
             buf += data
-            while len(buf) >= self.outlen:
-                self.take(conn, buf[:self.outlen])
-                buf = buf[self.outlen:]
+            while len(buf) >= 5 + self.outlen:
+                self.take(conn, buf[1:5], buf[5:5 + self.outlen])
+                buf = buf[5 + self.outlen:]
 
     def drop(self, conn):
         with self.lock:
@@ -115,12 +115,12 @@ class Device:
         except OSError:
             self.drop(conn)
 
-    def take(self, conn, report):
+    def take(self, conn, seq, report):
         with self.lock:
             if self.stalled:
                 return
             self.received.append(report)
-            self.put(conn, b'A')
+            self.put(conn, b'A' + seq)
             if report[1] >> 6 == 0 and report[1] & 0x3f:
                 self.frame += report[2:2 + (report[1] & 0x3f)]
                 self.parse()
@@ -135,9 +135,9 @@ class Device:
                 return
             kind, body = f[2], bytes(f[4:4 + f[3]])
             del f[:4 + f[3]]
-            if kind == 0x10:
+            if kind == 0x10:       # restarts, then sends a handshake
                 f.clear()
-                self.send_report(bytes(self.inlen))
+                threading.Timer(0.1, self.send_report, [bytes(self.inlen)]).start()
             elif kind == 17:
                 self.send_msg(17, self.version())
 
@@ -200,6 +200,8 @@ def command(line):
         if c == 'list':
             with devices_lock:
                 return ' '.join(['ok'] + [d.path for d in devices.values()])
+        if c not in ('unplug', 'send', 'msg', 'rts', 'stall', 'received'):
+            return 'err unknown command ' + c
         d = find(w[1])
         if c == 'unplug':
             with devices_lock:
@@ -216,8 +218,6 @@ def command(line):
         elif c == 'received':
             with d.lock:
                 return ' '.join(['ok'] + [r.hex() for r in d.received])
-        else:
-            return 'err unknown command ' + c
         return 'ok'
     except (KeyError, IndexError, ValueError, OSError) as e:
         return 'err %s' % e
