@@ -42,6 +42,17 @@ fi
 # --- START HOOKS: the stand-ins below are started here, each only if not already running, with
 # its stop command added to STOP; the settings (003_SyncApp/app.config) point at them. ---
 # sync server stand-in (localhost:48620, ServerName/ServerPort/UseSSL):
+# stubs/syncserver.py; control port 48628, record stubs/bin/syncserver.log. With UseSSL True it
+# serves TLS, and mono finds its certificate's trust under XDG_CONFIG_HOME (see README).
+SSL_DIR=
+grep -A1 '"UseSSL"' "$APP.config" | grep -q True && SSL_DIR=$ROOT/stubs/bin/syncserver-tls
+if ! python3 stubs/syncserver.py ctl 48628 clients >/dev/null 2>&1; then
+    python3 stubs/syncserver.py serve --port 48620 --control 48628 ${SSL_DIR:+--tls "$SSL_DIR"} \
+        --record "$ROOT/stubs/bin/syncserver.log" >/dev/null &
+    STOP+=("python3 stubs/syncserver.py ctl 48628 quit; kill $!")
+    for _ in $(seq 100); do python3 stubs/syncserver.py ctl 48628 clients >/dev/null 2>&1 && break; sleep 0.1; done
+fi
+[ -n "$SSL_DIR" ] && export XDG_CONFIG_HOME=$SSL_DIR/config
 # HTTP proxy stand-in (localhost:48621, the manual proxy settings):
 # update address (http://localhost:48622/, UpdateAddress and ProductWebsite):
 # --- END HOOKS ---

@@ -566,6 +566,8 @@ namespace SyncApp
             SendDeviceResetMessage();
 
             _device.SetStreamEnabled(TripTrackerUsbStreamEnum.Data, true);
+            _device.SetStreamEnabled(TripTrackerUsbStreamEnum.Reserved, true);
+            _device.SetStreamEnabled(TripTrackerUsbStreamEnum.Debug, true);
             _device.StartReadingInputReports();
 
             // A new read thread is started only when none exists; StopDeviceReaders aborts the

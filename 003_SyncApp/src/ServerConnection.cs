@@ -115,8 +115,8 @@ namespace SyncApp
                 }
             }
 
-            BeginConnection();
             _ConnectionWaitEvent.Reset();
+            BeginConnection();
             // 2000000 ms is about 33 minutes. On timeout the partly built connection is torn down.
             if (!_ConnectionWaitEvent.WaitOne(2000000))
             {

@@ -11,7 +11,8 @@ namespace Tests.Helpers
     /// <summary>
     /// Runs stubs/syncserver.py (the sync server stand-in) on a free loopback port and drives it
     /// through its control port. With tls, this process trusts the server's certificate for
-    /// "localhost" (mono reads its store under XDG_CONFIG_HOME once, at the first handshake).
+    /// "localhost" (mono reads its store under XDG_CONFIG_HOME once, at the first handshake, so a
+    /// TLS server must come before any other TLS use in the process).
     /// </summary>
     internal sealed class SyncServer : IDisposable
     {
@@ -19,15 +20,24 @@ namespace Tests.Helpers
         private readonly TcpClient _Control;
         private readonly StreamReader _Reader;
         private readonly StreamWriter _Writer;
+        private readonly string _ConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
 
         public int Port { get; private set; }
 
-        public SyncServer(bool tls = false, string greet = "0x11")
+        /// <summary>One received message: the client (1 for the first connection, 2 for the next, ...), its type (-1 for a framing error) and body.</summary>
+        public class Message
+        {
+            public int Client;
+            public int Type;
+            public byte[] Body;
+        }
+
+        public SyncServer(bool tls = false, int port = 0, string greet = "0x11")
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(dir, "stubs", "syncserver.py")))
                 dir = Path.GetDirectoryName(dir.TrimEnd('/'));
-            string args = "\"" + Path.Combine(dir, "stubs", "syncserver.py") + "\" serve --greet " + greet;
+            string args = "\"" + Path.Combine(dir, "stubs", "syncserver.py") + "\" serve --port " + port + " --greet " + greet;
             if (tls)
             {
                 string tlsDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "syncserver-tls");
@@ -65,13 +75,16 @@ namespace Tests.Helpers
 
         public int Clients { get { return int.Parse(Command("clients")[0].Substring(3)); } }
 
-        /// <summary>What the server received, in order: (type, body); a framing error has type -1.</summary>
-        public List<Tuple<int, byte[]>> Received()
+        /// <summary>What the server received, in order.</summary>
+        public List<Message> Received()
         {
             var lines = Command("received");
-            return lines.Take(lines.Count - 1).Select(l => l.Split(' ')).Select(p => p[2] == "error"
-                ? Tuple.Create(-1, new byte[0])
-                : Tuple.Create(Convert.ToInt32(p[2], 16), p[3] == "-" ? new byte[0] : Enumerable.Range(0, p[3].Length / 2).Select(i => Convert.ToByte(p[3].Substring(i * 2, 2), 16)).ToArray())).ToList();
+            return lines.Take(lines.Count - 1).Select(l => l.Split(' ')).Select(p => new Message
+            {
+                Client = int.Parse(p[1]),
+                Type = p[2] == "error" ? -1 : Convert.ToInt32(p[2], 16),
+                Body = p[2] == "error" || p[3] == "-" ? new byte[0] : Enumerable.Range(0, p[3].Length / 2).Select(i => Convert.ToByte(p[3].Substring(i * 2, 2), 16)).ToArray()
+            }).ToList();
         }
 
         /// <summary>Polls until the condition holds; false after the timeout.</summary>
@@ -91,6 +104,7 @@ namespace Tests.Helpers
         {
             try { Command("quit"); } catch (Exception) { }
             _Control.Close();
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _ConfigHome);
             if (!_Process.WaitForExit(2000))
                 _Process.Kill();
         }
