@@ -44,6 +44,10 @@ fi
 # sync server stand-in (localhost:48620, ServerName/ServerPort/UseSSL):
 # HTTP proxy stand-in (localhost:48621, the manual proxy settings):
 # update address (http://localhost:48622/, UpdateAddress and ProductWebsite):
+if ! (exec 3<>/dev/tcp/127.0.0.1/48622) 2>/dev/null; then
+    python3 -m http.server 48622 --bind 127.0.0.1 --directory stubs/website >/dev/null 2>&1 &
+    STOP+=("kill $!")
+fi
 # --- END HOOKS ---
 
 # Started through a copy of mono named SyncApp, so that Process.GetProcessesByName("SyncApp")

@@ -4,6 +4,7 @@ using StoredSettings = SyncApp.Properties.Settings;
 
 namespace Tests.App
 {
+    [Collection("Settings")]
     public class SettingsTests
     {
         // expected: 0 NoProxy, 1 SystemProxy, 2 ManualProxy
