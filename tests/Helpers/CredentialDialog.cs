@@ -8,7 +8,8 @@ namespace Tests.Helpers
     /// <summary>
     /// Answers an open PromptForCredential dialog ("Connect to ...") as a user would: types into
     /// its boxes and clicks OK or Cancel. Returns the lblIncorrect visibility, or null when no
-    /// dialog opened within the timeout.
+    /// dialog opened within the timeout. Tests that open dialogs (or change Settings) run in
+    /// [Collection("Settings")], so that no two are open at once.
     /// </summary>
     public static class CredentialDialog
     {

@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Tests.Security
 {
+    [Collection("Settings")]
     public class PromptForCredentialTests
     {
         [Theory]
