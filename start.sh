@@ -41,6 +41,8 @@ fi
 
 # --- START HOOKS: the stand-ins below are started here, each only if not already running, with
 # its stop command added to STOP; the settings (003_SyncApp/app.config) point at them. ---
+# www.google.com (Troubleshooting's web steps) leads to the website stand-in (stubs/hosts.c):
+export LD_PRELOAD="$ROOT/stubs/bin/libhosts.so" STUB_HOSTS=www.google.com=127.0.0.1 STUB_HTTP_PORT=48622
 # sync server stand-in (localhost:48620, ServerName/ServerPort/UseSSL):
 # HTTP proxy stand-in (localhost:48621, the manual proxy settings):
 # update address (http://localhost:48622/, UpdateAddress and ProductWebsite):
