@@ -16,7 +16,6 @@ namespace SyncApp
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = MinimizeBox = false;
             StartPosition = FormStartPosition.CenterScreen;
-            TopMost = true;
             ClientSize = new Size(420, 130);
             TextBox txtUrl = new TextBox() { Name = "txtUrl", Text = url, ReadOnly = true, Location = new Point(12, 60), Size = new Size(396, 20) };
             Button btnCopy = new Button() { Text = "Copy", Location = new Point(252, 95) };
