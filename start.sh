@@ -29,14 +29,17 @@ cleanup() {
     for ((i = ${#STOP[@]} - 1; i >= 0; i--)); do eval "${STOP[i]}" >/dev/null 2>&1 || true; done
 }
 trap cleanup EXIT
+trap "exit 1" INT TERM HUP
 
-# TripTracker device emulator (stubs/triptracker.py) with one device plugged in. Plug or pull out
-# more while SyncApp runs with: python3 stubs/triptracker.py plug | unplug DEV | list
+# TripTracker device emulator (stubs/triptracker.py) with one device plugged in, in a directory of
+# its own so that test runs (which use the default one) leave it alone.
+export TRIPTRACKER_DIR=${TRIPTRACKER_DIR:-/tmp/syncapp-devices-$(id -u)}
 if ! python3 stubs/triptracker.py list >/dev/null 2>&1; then
     python3 stubs/triptracker.py --daemon >/dev/null &
     STOP+=("python3 stubs/triptracker.py quit; kill $!")
     for _ in $(seq 50); do python3 stubs/triptracker.py list >/dev/null 2>&1 && break; sleep 0.1; done
     echo "Device plugged in: $(python3 stubs/triptracker.py plug | cut -d' ' -f2)"
+    echo "More devices: TRIPTRACKER_DIR=$TRIPTRACKER_DIR python3 stubs/triptracker.py plug|unplug DEV|list"
 fi
 
 # --- START HOOKS: the stand-ins below are started here, each only if not already running, with

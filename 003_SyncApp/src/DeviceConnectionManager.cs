@@ -159,9 +159,10 @@ namespace SyncApp
                         {
                             if ((_lastConnectionStatusServer != IsServerConnected) || (_lastConnectionStatusUSB != IsUsbConnected))
                             {
-                                _environment.ConnectionStatus(this, IsUsbConnected, IsServerConnected);
+                                // Read once: a status changing between report and record was never reported.
                                 _lastConnectionStatusServer = IsServerConnected;
                                 _lastConnectionStatusUSB = IsUsbConnected;
+                                _environment.ConnectionStatus(this, _lastConnectionStatusUSB, _lastConnectionStatusServer);
                             }
                         }
                         , null);

@@ -170,7 +170,7 @@ namespace SyncApp
             this.lblCopyright.ForeColor = System.Drawing.Color.FromArgb(109, 110, 113);
             this.lblCopyright.Location = new System.Drawing.Point(190, 240);
             this.lblCopyright.Name = "lblCopyright";
-            this.lblCopyright.Size = new System.Drawing.Size(225, 13);
+            this.lblCopyright.Size = new System.Drawing.Size(225, 14);
             this.lblCopyright.TabIndex = 1;
             this.lblCopyright.Text = "Copyright Northwind Devices 2011";
             this.lblCopyright.TextAlign = System.Drawing.ContentAlignment.TopRight;
@@ -198,7 +198,7 @@ namespace SyncApp
             this.lblVersion.ForeColor = System.Drawing.Color.FromArgb(109, 110, 113);
             this.lblVersion.Location = new System.Drawing.Point(275, 226);
             this.lblVersion.Name = "lblVersion";
-            this.lblVersion.Size = new System.Drawing.Size(140, 13);
+            this.lblVersion.Size = new System.Drawing.Size(140, 14);
             this.lblVersion.TabIndex = 1;
             this.lblVersion.Text = "Version 1.0";
             this.lblVersion.TextAlign = System.Drawing.ContentAlignment.TopRight;

@@ -311,6 +311,8 @@ namespace SyncApp
 
         private void MainForm_FormClosed(object sender, FormClosedEventArgs e)
         {
+            // Mono's NotifyIcon leaves its tray window to the finalizer, which fails at exit.
+            notificationIcon.Visible = false;
             _USBNotification.Dispose();
             // NetworkChange is a static event and would keep this form referenced. A new delegate
             // for the same method and target removes the earlier subscription.
@@ -332,7 +334,8 @@ namespace SyncApp
             if (_FirstLoad)
             {
                 _FirstLoad = false;
-                this.Hide();
+                // Queued: Mono shows the form after Load, undoing a Hide made here.
+                this.BeginInvoke(new MethodInvoker(this.Hide));
             }
         }
 
@@ -538,6 +541,8 @@ namespace SyncApp
         {
             Show();
             WindowState = FormWindowState.Normal;
+            // Without a window manager (Xvfb) Mono raises no Activated, which sets the update link.
+            MainForm_Activated(sender, e);
         }
 
         private void notificationIcon_MouseClick(object sender, MouseEventArgs e)

@@ -90,7 +90,8 @@ namespace SyncApp
             }
             catch( ConfigurationException ex )
             {
-                exception = ex.InnerException as ConfigurationErrorsException;
+                // Mono throws the ConfigurationErrorsException that names the file itself.
+                exception = ex.InnerException as ConfigurationErrorsException ?? ex as ConfigurationErrorsException;
                 if (exception != null && exception.Filename != null)
                 {
                     if (MessageBox.Show("SyncApp has detected that your user settings file has become corrupted. This may be due to a crash or improper exiting of the program. SyncApp must reset your user settings in order to continue.\n\nClick Yes to reset your user settings and continue.\n\nClick No if you wish to attempt manual repair or to rescue information before proceeding.", "Corrupt user settings", MessageBoxButtons.YesNo, MessageBoxIcon.Error ) == DialogResult.Yes)
