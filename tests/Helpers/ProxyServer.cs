@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 
 namespace Tests.Helpers
 {
@@ -26,8 +27,11 @@ namespace Tests.Helpers
                 Path.Combine(dir, "stubs", "proxy.py"), scheme, user, password, extraArgs))
             { UseShellExecute = false, RedirectStandardOutput = true });
             Port = int.Parse(_process.StandardOutput.ReadLine().Split(' ')[1]);
-            _process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_lines) _lines.Add(e.Data); };
-            _process.BeginOutputReadLine();
+            new Thread(() =>
+            {
+                for (string line; (line = _process.StandardOutput.ReadLine()) != null; )
+                    lock (_lines) _lines.Add(line);
+            }) { IsBackground = true }.Start();
         }
 
         public string[] Requests

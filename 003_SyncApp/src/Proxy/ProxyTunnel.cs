@@ -218,9 +218,9 @@ namespace SyncApp.Proxy
                     if (MyAuthenticationManager.IsNegotiableAuthentication(authType)) // Negotiate, NTLM, Kerberos
                     {
                         //negotioable protocols require 3 responses
-                        if (auth.Complete) // done after 2 responses
+                        if (!auth.Complete && tryCount > 0) // a new handshake after one was sent: the proxy refused it
                         {
-                            //prompt for credentials again and get final response
+                            //prompt for credentials again and start over with them
                             MyAuthenticationManager.PromptForCredentials(proxyUri, authType, realm, true);
                             auth = MyAuthenticationManager.Authenticate(httpResponse, MyAuthenticationManager.Credentials);
                         }

@@ -191,6 +191,24 @@ namespace SyncApp.Proxy.Authentication
         public delegate void WebClientCallDelegate(WebClient wc, Uri destinationUri);
 
         /// <summary>
+        /// The cached credentials of one proxy, whatever URI they are asked for.
+        /// </summary>
+        private class ProxyCredentials : ICredentials
+        {
+            private readonly Uri _ProxyUri;
+
+            internal ProxyCredentials(Uri proxyUri)
+            {
+                _ProxyUri = proxyUri;
+            }
+
+            public NetworkCredential GetCredential(Uri uri, string authType)
+            {
+                return s_Credentials.GetCredential(_ProxyUri, authType);
+            }
+        }
+
+        /// <summary>
         /// Returns whether the given authentication method is Negotiate or NTLM.
         /// </summary>
         public static bool IsNegotiableAuthentication(string authenticationMethod)
@@ -302,6 +320,9 @@ namespace SyncApp.Proxy.Authentication
             // The proxy Uri is resolved once, and every credential from the prompts below is
             // stored against it.
             Uri proxyUri = ProxyInfo.GetProxyUri(destinationUri);
+            // Mono asks a proxy's credentials under the destination's URI, .NET under the proxy's.
+            if (wc.Proxy != null)
+                wc.Proxy.Credentials = new ProxyCredentials(proxyUri);
             // The call is retried after each accepted prompt, with no attempt limit. It stops when
             // the call succeeds, the user cancels, or the failure is anything other than a 407
             // with a usable Proxy-Authenticate header.
