@@ -42,7 +42,29 @@ fi
 # --- START HOOKS: the stand-ins below are started here, each only if not already running, with
 # its stop command added to STOP; the settings (003_SyncApp/app.config) point at them. ---
 # sync server stand-in (localhost:48620, ServerName/ServerPort/UseSSL):
-# HTTP proxy stand-in (localhost:48621, the manual proxy settings):
+# HTTP proxy stand-in (localhost:48621, the manual proxy settings): only with PROXY_SCHEME set
+# (none, basic, digest, ntlm, negotiate; PROXY_ARGS adds options, e.g. "--user bob --password pw").
+# The user's settings are then saved as the manual proxy localhost:48621.
+if [ -n "$PROXY_SCHEME" ]; then
+    if ! (exec 3<>/dev/tcp/127.0.0.1/48621) 2>/dev/null; then
+        python3 stubs/proxy.py --port 48621 --scheme "$PROXY_SCHEME" $PROXY_ARGS &
+        STOP+=("kill $!")
+    fi
+    python3 - "${XDG_DATA_HOME:-$HOME/.local/share}/SyncApp/SyncApp.exe_Url_$(printf 'file://%s' \
+        "$ROOT/$APP" | sha1sum | cut -c1-40)/user.config" <<'PY'
+import os, sys, xml.etree.ElementTree as ET
+def child(parent, tag, match="", **attrs):
+    found = parent.find(tag + match)
+    return ET.SubElement(parent, tag, **attrs) if found is None else found
+path = sys.argv[1]  # where mono keeps this SyncApp.exe's user-scoped settings
+root = ET.parse(path).getroot() if os.path.exists(path) else ET.Element("configuration")
+section = child(child(root, "userSettings"), "SyncApp.Properties.Settings")
+for name, value in (("ProxyType", "2"), ("ProxyAddress", "localhost"), ("ProxyPort", "48621")):
+    child(child(section, "setting", "[@name='%s']" % name, name=name, serializeAs="String"), "value").text = value
+os.makedirs(os.path.dirname(path), exist_ok=True)
+ET.ElementTree(root).write(path, encoding="utf-8", xml_declaration=True)
+PY
+fi
 # update address (http://localhost:48622/, UpdateAddress and ProductWebsite):
 if ! (exec 3<>/dev/tcp/127.0.0.1/48622) 2>/dev/null; then
     python3 -m http.server 48622 --bind 127.0.0.1 --directory stubs/website >/dev/null 2>&1 &

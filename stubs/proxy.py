@@ -13,7 +13,7 @@ Targets on loopback (localhost, 127.x, ::1) are reached directly; any other targ
 each 407 that ends an attempt, as real proxies do. Prints "listening PORT" first, then one line
 per request: METHOD TARGET SCHEME:USER CODE NOTE (e.g. "CONNECT h:7000 Basic:bob 200 ok").
 """
-import argparse, base64, hashlib, os, re, socket, socketserver, struct, sys, threading
+import argparse, base64, hashlib, os, re, socket, socketserver, struct, threading, time
 
 MAGIC = b"STUBSSP\0"
 PARAM = re.compile(r'([\w-]+)\s*=\s*("(?:[^"\\]|\\.)*"|[^,\s]*)')
@@ -230,6 +230,8 @@ class Handler(socketserver.BaseRequestHandler):
 
         other = threading.Thread(target=pump, args=(self.request, upstream), daemon=True)
         other.start()
+        if request is None:
+            time.sleep(0.05)  # the server is far away: its first bytes never share a read with the 200
         pump(upstream, self.request)
         other.join()
         upstream.close()
