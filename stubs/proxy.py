@@ -8,12 +8,12 @@ proxy makes the type-2 challenge and checks the type-3 response against its pass
              [--password P] [--realm R] [--qop auth[,auth-int]] [--algorithm MD5|MD5-sess]
              [--close] [--redirect HOST:PORT]
 
-Targets on loopback (localhost, 127.x, ::1) are reached directly; any other target goes to
---redirect, or gets 502 (nothing here uses the internet). --close closes the connection after
-each 407 that ends an attempt, as real proxies do. Prints "listening PORT" first, then one line
-per request: METHOD TARGET SCHEME:USER CODE NOTE (e.g. "CONNECT h:7000 Basic:bob 200 ok").
+Targets that resolve to loopback are reached directly; any other target goes to --redirect, or
+gets 502 (nothing here uses the internet). --close closes the connection after each 407 that
+ends an attempt, as real proxies do. Prints "listening PORT" first, then one line per request:
+METHOD TARGET SCHEME:USER CODE NOTE (e.g. "CONNECT h:7000 Basic:bob 200 ok").
 """
-import argparse, base64, hashlib, os, re, socket, socketserver, struct, threading, time
+import argparse, base64, hashlib, ipaddress, os, re, socket, socketserver, struct, threading, time
 
 MAGIC = b"STUBSSP\0"
 PARAM = re.compile(r'([\w-]+)\s*=\s*("(?:[^"\\]|\\.)*"|[^,\s]*)')
@@ -83,12 +83,15 @@ def check_sspi(scheme, token, state):
 
 
 def target_address(host, port):
-    if host in ("localhost", "::1") or host.startswith("127."):
-        return host, port
-    if args.redirect:
+    """Only this machine is reached: a target that does not resolve to loopback goes to --redirect."""
+    if args.redirect and not (host == "localhost" or host.startswith("127.") or host == "::1"):
         h, p = args.redirect.rsplit(":", 1)
         return h, int(p)
-    return None
+    try:
+        found = [a[4][:2] for a in socket.getaddrinfo(host, port, type=socket.SOCK_STREAM)]
+    except OSError:
+        return None
+    return next((a for a in found if ipaddress.ip_address(a[0]).is_loopback), None)
 
 
 class Handler(socketserver.BaseRequestHandler):
@@ -199,7 +202,7 @@ class Handler(socketserver.BaseRequestHandler):
         address = target_address(host, port)
         try:
             if address is None:
-                raise OSError("not a loopback target and no --redirect")
+                raise OSError("not on this machine and no --redirect")
             upstream = socket.create_connection(address, timeout=10)
             upstream.settimeout(None)
         except OSError as e:
