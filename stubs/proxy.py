@@ -172,9 +172,9 @@ class Handler(socketserver.BaseRequestHandler):
         self.buf, self.state, self.authed = b"", {}, False
         while True:
             req = self.read_request()
-            if req is None or len(req[0]) < 2:
+            if req is None or len(req[0]) < 3:
                 return
-            (method, target), headers, body, head = req[0][:2], req[1], req[2], req[3]
+            (method, target, version), headers, body, head = req
             label, note, challenge = self.authenticate(method, headers, body)
             if challenge is not None:
                 close = args.close and note != "type2"
@@ -194,7 +194,7 @@ class Handler(socketserver.BaseRequestHandler):
                 return self.send(400, "Bad Request", [("Content-Length", "0"), ("Connection", "close")])
             rest = [ln for ln in head.decode("latin-1").splitlines()[1:] if ln and ln.split(":")[0].lower()
                     not in ("proxy-authorization", "proxy-connection", "connection", "keep-alive")]
-            request = "\r\n".join(["%s %s %s" % (method, m.group(3) or "/", req[0][2])] + rest
+            request = "\r\n".join(["%s %s %s" % (method, m.group(3) or "/", version)] + rest
                                   + ["Connection: close", "", ""]).encode("latin-1") + body
             return self.tunnel(method, target, label, m.group(1).strip("[]"), int(m.group(2) or 80), request)
 
