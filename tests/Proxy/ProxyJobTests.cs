@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -19,7 +20,7 @@ namespace Tests.Proxy
     /// <summary>
     /// The proxy jobs through ProxyTunnel, ProxyInfo and MyAuthenticationManager against the proxy
     /// stand-in, the prompt answered through its dialog. The target greets each connection with
-    /// one server frame, so a test sees the tunnel carry data.
+    /// one server frame and echoes what it gets next, so a test sees the tunnel carry data.
     /// </summary>
     [Collection("Settings")]
     public class ProxyJobTests : ILog, IDisposable
@@ -39,7 +40,11 @@ namespace Tests.Proxy
                 {
                     while (true)
                         using (Socket client = _target.AcceptSocket())
+                        {
                             client.Send(Greeting);
+                            var echo = new byte[256];
+                            client.Send(echo, client.Receive(echo), SocketFlags.None);
+                        }
                 }
                 catch (Exception) { } // stopped
             });
@@ -91,6 +96,23 @@ namespace Tests.Proxy
             var buffer = new byte[8];
             Assert.Equal(Greeting, buffer.Take(tunnel.Result.Receive(buffer)));
             tunnel.Result.Close();
+        }
+
+        [Fact]
+        public void ManualProxyWithoutAuthCarriesTheServerConnection()
+        {
+            StartProxy("none");
+            var received = new BlockingCollection<byte>();
+            var connection = new ServerConnection("127.0.0.1", TargetPort, false, this);
+            connection.MessageReceived += (type, start, length, buffer) => received.Add(type);
+            Assert.True(connection.OpenSynchronously());
+            byte type1, type2;
+            Assert.True(received.TryTake(out type1, 5000));
+            connection.SendMessage(0x42, new byte[] { 1, 2, 3 });
+            Assert.True(received.TryTake(out type2, 5000));
+            connection.Close();
+            Assert.Equal(new byte[] { 0x11, 0x42 }, new[] { type1, type2 });
+            Assert.Equal(new[] { "CONNECT 127.0.0.1:" + TargetPort + " -:- 200 ok" }, Requests(1));
         }
 
         // NTLM and Negotiate first try the logged-on user, whom the proxy refuses: their first
