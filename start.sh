@@ -29,14 +29,17 @@ cleanup() {
     for ((i = ${#STOP[@]} - 1; i >= 0; i--)); do eval "${STOP[i]}" >/dev/null 2>&1 || true; done
 }
 trap cleanup EXIT
+trap "exit 1" INT TERM HUP
 
-# TripTracker device emulator (stubs/triptracker.py) with one device plugged in. Plug or pull out
-# more while SyncApp runs with: python3 stubs/triptracker.py plug | unplug DEV | list
+# TripTracker device emulator (stubs/triptracker.py) with one device plugged in, in a directory of
+# its own so that test runs (which use the default one) leave it alone.
+export TRIPTRACKER_DIR=${TRIPTRACKER_DIR:-/tmp/syncapp-devices-$(id -u)}
 if ! python3 stubs/triptracker.py list >/dev/null 2>&1; then
     python3 stubs/triptracker.py --daemon >/dev/null &
     STOP+=("python3 stubs/triptracker.py quit; kill $!")
     for _ in $(seq 50); do python3 stubs/triptracker.py list >/dev/null 2>&1 && break; sleep 0.1; done
     echo "Device plugged in: $(python3 stubs/triptracker.py plug | cut -d' ' -f2)"
+    echo "More devices: TRIPTRACKER_DIR=$TRIPTRACKER_DIR python3 stubs/triptracker.py plug|unplug DEV|list"
 fi
 
 # --- START HOOKS: the stand-ins below are started here, each only if not already running, with
@@ -44,7 +47,29 @@ fi
 # www.google.com (Troubleshooting's web steps) leads to the website stand-in (stubs/hosts.c):
 export LD_PRELOAD="$ROOT/stubs/bin/libhosts.so" STUB_HOSTS=www.google.com=127.0.0.1 STUB_HTTP_PORT=48622
 # sync server stand-in (localhost:48620, ServerName/ServerPort/UseSSL):
-# HTTP proxy stand-in (localhost:48621, the manual proxy settings):
+# HTTP proxy stand-in (localhost:48621, the manual proxy settings): only with PROXY_SCHEME set
+# (none, basic, digest, ntlm, negotiate; PROXY_ARGS adds options, e.g. "--user bob --password pw").
+# The user's settings are then saved as the manual proxy localhost:48621.
+if [ -n "$PROXY_SCHEME" ]; then
+    if ! (exec 3<>/dev/tcp/127.0.0.1/48621) 2>/dev/null; then
+        python3 stubs/proxy.py --port 48621 --scheme "$PROXY_SCHEME" $PROXY_ARGS &
+        STOP+=("kill $!")
+    fi
+    python3 - "${XDG_DATA_HOME:-$HOME/.local/share}/SyncApp/SyncApp.exe_Url_$(printf 'file://%s' \
+        "$ROOT/$APP" | sha1sum | cut -c1-40)/user.config" <<'PY'
+import os, sys, xml.etree.ElementTree as ET
+def child(parent, tag, match="", **attrs):
+    found = parent.find(tag + match)
+    return ET.SubElement(parent, tag, **attrs) if found is None else found
+path = sys.argv[1]  # where mono keeps this SyncApp.exe's user-scoped settings
+root = ET.parse(path).getroot() if os.path.exists(path) else ET.Element("configuration")
+section = child(child(root, "userSettings"), "SyncApp.Properties.Settings")
+for name, value in (("ProxyType", "2"), ("ProxyAddress", "localhost"), ("ProxyPort", "48621")):
+    child(child(section, "setting", "[@name='%s']" % name, name=name, serializeAs="String"), "value").text = value
+os.makedirs(os.path.dirname(path), exist_ok=True)
+ET.ElementTree(root).write(path, encoding="utf-8", xml_declaration=True)
+PY
+fi
 # update address (http://localhost:48622/, UpdateAddress and ProductWebsite):
 if ! (exec 3<>/dev/tcp/127.0.0.1/48622) 2>/dev/null; then
     python3 -m http.server 48622 --bind 127.0.0.1 --directory stubs/website >/dev/null 2>&1 &
