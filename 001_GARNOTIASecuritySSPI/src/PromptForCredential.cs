@@ -7,8 +7,8 @@ using System.Windows.Forms;
 namespace GARNOTIA.Security {
 	/// <summary>
 	/// Asks the user for a user name and password for TargetName. ShowDialog may be called from any
-	/// thread: off an STA thread the dialog runs on a thread of its own, and the call returns when
-	/// it closes.
+	/// thread: off an STA thread the dialog runs on the thread of the program's open forms, or on a
+	/// thread of its own when there are none, and the call returns when it closes.
 	/// </summary>
 	public class PromptForCredential: IDisposable {
 
@@ -29,8 +29,12 @@ namespace GARNOTIA.Security {
 
 		public DialogResult ShowDialog() {
 			DialogResult result = DialogResult.Cancel;
+			Form ui = Application.OpenForms.Count > 0 ? Application.OpenForms[0] : null;
 			if (Thread.CurrentThread.GetApartmentState() == ApartmentState.STA) {
 				result = Show();
+			} else if (ui != null && ui.InvokeRequired) {
+				// Mono's X11 forms are not safe on two UI threads, so the program's UI thread shows it.
+				result = (DialogResult)ui.Invoke(new Func<DialogResult>(Show));
 			} else {
 				Thread t = new Thread(() => { result = Show(); });
 				t.SetApartmentState(ApartmentState.STA);
