@@ -27,6 +27,43 @@ namespace Tests.Bridge
         private DeviceConnectionManager _dcm;
         private string _path;
         private volatile bool _network = true;
+        private static SynchronizationContext _Ui;
+
+        /// <summary>
+        /// A UI thread for all the tests, as MainForm's, with a context of its own (mono's
+        /// WindowsFormsSynchronizationContext goes to the first thread that made a control).
+        /// </summary>
+        private static SynchronizationContext Ui
+        {
+            get
+            {
+                if (_Ui == null)
+                {
+                    var ready = new ManualResetEvent(false);
+                    new Thread(() =>
+                    {
+                        var control = new Control();
+                        control.CreateControl();
+                        SynchronizationContext.SetSynchronizationContext(_Ui = new UiContext(control));
+                        ready.Set();
+                        Application.Run();
+                    }) { IsBackground = true }.Start();
+                    ready.WaitOne();
+                }
+                return _Ui;
+            }
+        }
+
+        private class UiContext : SynchronizationContext
+        {
+            private readonly Control _Control;
+
+            public UiContext(Control control) { _Control = control; }
+
+            public override void Post(SendOrPostCallback d, object state) { _Control.BeginInvoke(d, state); }
+
+            public override void Send(SendOrPostCallback d, object state) { _Control.Invoke(d, state); }
+        }
 
         public BridgeTests(DeviceEmulator emu)
         {
@@ -41,9 +78,8 @@ namespace Tests.Bridge
             StoredSettings.Default["UseSSL"] = tls;
             typeof(Settings).TypeInitializer.Invoke(null, null);
             _path = _emu.Plug();
-            // MainForm's context runs what the manager posts in order; this one runs it at once.
-            SynchronizationContext.SetSynchronizationContext(new InlineContext());
-            _dcm = new DeviceConnectionManager(_path.ToUpper(), this, this);
+            // Made on a UI thread, as MainForm makes it, so what it posts runs there in order.
+            Ui.Send(state => _dcm = new DeviceConnectionManager(_path.ToUpper(), this, this), null);
             _dcm.UsbConnect();
             Assert.True(SyncServer.WaitFor(() => Told("status True True")));
             // The server's greeting asks the device for its version; its answer, and the host's
@@ -58,10 +94,10 @@ namespace Tests.Bridge
         }
 
         /// <summary>Waits for the server to receive a message of the type and returns its body.</summary>
-        private byte[] Await(int type, int client = 1)
+        private byte[] Await(int type, int client = 1, int timeoutMs = 10000)
         {
             SyncServer.Message msg = null;
-            Assert.True(SyncServer.WaitFor(() => (msg = _server.Received().FirstOrDefault(m => m.Type == type && m.Client == client)) != null), "no message " + type);
+            Assert.True(SyncServer.WaitFor(() => (msg = _server.Received().FirstOrDefault(m => m.Type == type && m.Client == client)) != null, timeoutMs), "no message " + type);
             _server.Command("clear");
             return msg.Body;
         }
@@ -144,7 +180,9 @@ namespace Tests.Bridge
             // Mono 6.8 cannot start a URL on Linux (Process.Start fails even with xdg-open), so
             // the failure path runs: the URL is shown for copying and 0x01 answered.
             check(0xF1, "http://localhost/x", "01");
-            Assert.True(SyncServer.WaitFor(() => Application.OpenForms.OfType<PresentURLForm>().Any()));
+            Form shown = null;
+            Assert.True(SyncServer.WaitFor(() => (shown = Application.OpenForms.OfType<PresentURLForm>().FirstOrDefault()) != null));
+            shown.Invoke((Action)shown.Close);
             check(0xF2, "", "01");
             check(0xF6, "http://localhost/update", "00");
             Assert.True(SyncServer.WaitFor(() => Told("log Update check")));
@@ -179,10 +217,11 @@ namespace Tests.Bridge
             Connect();
             _emu.SendMessage(_path, 19, new byte[0]);
             Await(19);
-            Assert.True(SyncServer.WaitFor(() => Told("progress False 0/10 GPS Log Book updated. Waiting for reset...")));
-            Assert.True(SyncServer.WaitFor(() => Told("progress False 2/10 ")));
+            // The status window counts the 10 seconds down.
+            Assert.True(SyncServer.WaitFor(() => _told.Any(t => t.StartsWith("progress False") && t.EndsWith("/10 GPS Log Book updated. Waiting for reset..."))));
+            Assert.True(SyncServer.WaitFor(() => _told.Any(t => t.StartsWith("progress False ") && t.EndsWith("/10 ") && !t.Contains(" 0/"))));
             // After the 10-second wait the server connection is closed and opened again.
-            Await(0x11, client: 2);
+            Await(0x11, client: 2, timeoutMs: 15000);
         }
 
         [Fact]
@@ -244,14 +283,8 @@ namespace Tests.Bridge
 
         public void Log(LogLevel logLevel, string message, byte[] data)
         {
-            lock (typeof(BridgeTests)) System.IO.File.AppendAllText("/tmp/bridge-test.log", DateTime.Now.ToString("HH:mm:ss.fff ") + Thread.CurrentThread.Name + " " + message + "\n");//DEBUG
             if (message.StartsWith("Update check"))
                 _told.Enqueue("log Update check");
-        }
-
-        private class InlineContext : SynchronizationContext
-        {
-            public override void Post(SendOrPostCallback d, object state) { d(state); }
         }
 
         #endregion
