@@ -9,7 +9,11 @@
    path, then "vid pid version inlen outlen") and a unix socket DIR/<serial>.sock, where DIR is
    $TRIPTRACKER_DIR (default /tmp/triptracker-<uid>). triptracker.py describes the socket protocol.
    Handles are small numbers above 0x40000000, which can never be a file descriptor of mono (mono
-   closes SafeFileHandles itself and never calls CloseHandle). Errors go to errno as Win32 codes. */
+   closes SafeFileHandles itself and never calls CloseHandle). Errors go to errno as Win32 codes.
+   So the stand-in never sees a file handle's close, which on Windows cancels the handle's pending
+   I/O: instead closing an event cancels the I/O pending with it, as HidDevice.Close closes the
+   event just before the file handle and before freeing the OVERLAPPED and buffer; nothing is
+   written to a request after it has been cancelled. */
 #define _GNU_SOURCE
 #include <dirent.h>
 #include <errno.h>
@@ -64,7 +68,7 @@ typedef struct {
 
 typedef struct {
     int kind;
-    int manual, signaled;                      /* event */
+    int manual, signaled, waiters;             /* event */
     devinfo dev;                               /* file */
     uint32_t access;
     int fd, connected;
@@ -74,7 +78,8 @@ typedef struct {
     unsigned char *rd_buf;
     int rd_len;
     pthread_t rd_thr;                          /* its issuer, for CancelIo */
-    struct { OVERLAPPED *ov; pthread_t thr; uint32_t seq; } wr[MAXW];  /* pending writes */
+    void *rd_ev;                               /* its event */
+    struct { OVERLAPPED *ov; pthread_t thr; void *ev; uint32_t seq; } wr[MAXW];  /* pending writes */
     int wr_n;
     uint32_t wr_seq;
 } obj;
@@ -327,6 +332,7 @@ int ReadFile(void *h, void *buf, uint32_t size, uint32_t *nread, OVERLAPPED *ov)
     f->rd_buf = buf;
     f->rd_len = size;
     f->rd_thr = pthread_self();
+    f->rd_ev = ov->hEvent;
     pump_read(f);
     int done = !f->rd_ov;
     if (done && nread) *nread = ov->InternalHigh;
@@ -357,6 +363,7 @@ int WriteFile(void *h, const void *buf, uint32_t size, uint32_t *nwritten, OVERL
             ov->InternalHigh = 0;
             f->wr[f->wr_n].ov = ov;
             f->wr[f->wr_n].thr = pthread_self();
+            f->wr[f->wr_n].ev = ov->hEvent;
             f->wr[f->wr_n++].seq = seq;
         }
     }
@@ -390,13 +397,18 @@ uint32_t WaitForSingleObject(void *h, uint32_t ms)
     pthread_mutex_lock(&mu);
     obj *e = get(h, H_EVENT);
     if (!e) { pthread_mutex_unlock(&mu); errno = ERROR_INVALID_HANDLE; return 0xFFFFFFFF; }
-    while (!e->signaled) {
+    e->waiters++;
+    while (!e->signaled && e->kind == H_EVENT) {
         if (ms == 0xFFFFFFFF) pthread_cond_wait(&cv, &mu);
         else if (pthread_cond_timedwait(&cv, &mu, &t) == ETIMEDOUT) break;
     }
-    uint32_t r = e->signaled ? 0 : 0x102;
+    /* An event closed during the wait ends it (signaled if that cancelled I/O); its last waiter
+       frees it. */
+    uint32_t r = e->signaled ? 0 : e->kind == H_EVENT ? 0x102 : 0xFFFFFFFF;
     if (e->signaled && !e->manual) e->signaled = 0;
+    if (!--e->waiters && e->kind != H_EVENT) free(e);
     pthread_mutex_unlock(&mu);
+    if (r == 0xFFFFFFFF) errno = ERROR_INVALID_HANDLE;
     return r;
 }
 
@@ -431,7 +443,19 @@ int CloseHandle(void *h)
     pthread_mutex_lock(&mu);
     uintptr_t i = ((uintptr_t)h - HBASE) / 4;
     obj *o = get(h, H_EVENT);
-    if (o) { tab[i] = NULL; free(o); }
+    if (o) {
+        /* Cancels the I/O pending with this event (see the top). */
+        for (int k = 0; k < MAXH; k++) {
+            obj *f = tab[k];
+            if (!f || f->kind != H_FILE) continue;
+            if (f->rd_ov && f->rd_ev == h) { complete(f->rd_ov, STATUS_CANCELLED, 0); f->rd_ov = NULL; }
+            for (int j = f->wr_n - 1; j >= 0; j--)
+                if (f->wr[j].ev == h) end_write(f, j, STATUS_CANCELLED, 0);
+        }
+        tab[i] = NULL;
+        if (o->waiters) { o->kind = H_CLOSED; pthread_cond_broadcast(&cv); }
+        else free(o);
+    }
     else if ((o = get(h, H_FILE))) {
         /* The slot stays (its reader thread may still use it) but the handle is no longer valid. */
         if (o->rd_ov) { complete(o->rd_ov, STATUS_CANCELLED, 0); o->rd_ov = NULL; }

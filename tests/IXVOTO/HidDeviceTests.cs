@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using IXVOTO;
 using Tests.Helpers;
 using Xunit;
@@ -108,6 +109,22 @@ namespace Tests.IXVOTO
             Emulator.Stall(path, false);
             Assert.True(device.WriteOutputReport(new byte[65], 200));
             Assert.Single(Emulator.Received(path));
+        }
+
+        [Fact]
+        public void CloseEndsAWritePendingOnAnotherThread()
+        {
+            string path = Plug();
+            HidDevice device = Open(new HidDevice(), path);
+            Emulator.Stall(path, true);
+            var writer = new Thread(() => { try { device.WriteOutputReport(new byte[65], 5000); } catch (Exception) { } });
+            writer.Start();
+            Thread.Sleep(300);
+
+            // Close frees the write's OVERLAPPED, so the write must be over by then, not
+            // completed later (here when the device is pulled out after the test).
+            device.Close();
+            Assert.True(writer.Join(1000));
         }
 
         [Fact]
