@@ -27,6 +27,7 @@ namespace Tests.Bridge
         private DeviceConnectionManager _dcm;
         private string _path;
         private volatile bool _network = true;
+        private object[] _saved;
         private static SynchronizationContext _Ui;
 
         /// <summary>
@@ -73,19 +74,31 @@ namespace Tests.Bridge
         private void Connect(bool tls = false)
         {
             _server = new SyncServer(tls);
-            StoredSettings.Default["ServerName"] = "localhost";
-            StoredSettings.Default["ServerPort"] = _server.Port;
-            StoredSettings.Default["UseSSL"] = tls;
-            typeof(Settings).TypeInitializer.Invoke(null, null);
+            _saved = new object[] { "localhost", _server.Port, tls };
+            SwapServerSettings();
             _path = _emu.Plug();
             // Made on a UI thread, as MainForm makes it, so what it posts runs there in order.
             Ui.Send(state => _dcm = new DeviceConnectionManager(_path.ToUpper(), this, this), null);
             _dcm.UsbConnect();
             Assert.True(SyncServer.WaitFor(() => Told("status True True")));
             // The server's greeting asks the device for its version; its answer, and the host's
-            // answer to the handshake that follows the reset, end the start.
+            // answer to the handshake that follows the reset, end the start (a write of a test
+            // meeting that answer can time out: IXVOTO's writers share one OVERLAPPED).
             Await(0x11);
             Assert.True(SyncServer.WaitFor(() => _emu.Received(_path).Count(r => r[1] == 0) >= 2));
+        }
+
+        /// <summary>Puts the _saved values in ServerName/ServerPort/UseSSL and keeps the old ones there.</summary>
+        private void SwapServerSettings()
+        {
+            string[] names = { "ServerName", "ServerPort", "UseSSL" };
+            for (int i = 0; i < names.Length; i++)
+            {
+                object old = StoredSettings.Default[names[i]];
+                StoredSettings.Default[names[i]] = _saved[i];
+                _saved[i] = old;
+            }
+            typeof(Settings).TypeInitializer.Invoke(null, null);
         }
 
         private bool Told(string what)
@@ -298,6 +311,8 @@ namespace Tests.Bridge
             }
             if (_server != null)
                 _server.Dispose();
+            if (_saved != null)
+                SwapServerSettings();
         }
     }
 }
