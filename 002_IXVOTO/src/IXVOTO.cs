@@ -644,19 +644,19 @@ namespace IXVOTO
             _fDeviceConnected = false;
             _sDevicePath = null;
 
-            // Cancels pending I/O first, so the read thread's wait ends and it can see
-            // _fStopReading.
-            if (_hFileRead != null)
-                FileIO.CancelIo(_hFileRead);
-            if (_hFileWrite != null)
-                FileIO.CancelIo(_hFileWrite);
-
             // Wait for thread to stop.
+            // First, as a read thread that has seen the device go closes it too, and the handles
+            // must not be used here meanwhile (CancelIo cancels only the calling thread's I/O).
             if (_ReadThread != null && Thread.CurrentThread != _ReadThread)
             {
                 _ReadThread.Join(10000); // Wait up to 10 seconds.
                 _ReadThread = null;
             }
+
+            if (_hFileRead != null)
+                FileIO.CancelIo(_hFileRead);
+            if (_hFileWrite != null)
+                FileIO.CancelIo(_hFileWrite);
 
             // Native buffers are freed after the join, because a pending read writes into
             // _pReadData and _pOverlappedRead.

@@ -19,7 +19,7 @@ namespace Tests.Bridge
     /// IEnvironmentManager and records what it is told.
     /// </summary>
     [Collection("Device")]
-    public class BridgeTests : IEnvironmentManager, ILog, IDisposable
+    public class BridgeTests : IEnvironmentManager, ILog, IDisposable, IClassFixture<BridgeTests.UiThread>
     {
         private readonly DeviceEmulator _emu;
         private readonly ConcurrentQueue<string> _told = new ConcurrentQueue<string>();
@@ -28,30 +28,43 @@ namespace Tests.Bridge
         private string _path;
         private volatile bool _network = true;
         private object[] _saved;
-        private static SynchronizationContext _Ui;
+        private readonly UiThread _ui;
 
         /// <summary>
-        /// A UI thread for all the tests, as MainForm's, with a context of its own (mono's
-        /// WindowsFormsSynchronizationContext goes to the first thread that made a control).
+        /// A UI thread for the class's tests, as MainForm's, with a context of its own (mono's
+        /// WindowsFormsSynchronizationContext goes to the first thread that made a control). It
+        /// ends with the class, its forms closed: mono's X11 forms are not safe on two UI threads
+        /// (its XFilterEvent crashed as a later test's dialog made its input context). It runs a
+        /// main form, as without one mono sends the quit to the first UI thread.
         /// </summary>
-        private static SynchronizationContext Ui
+        public sealed class UiThread : IDisposable
         {
-            get
+            private readonly Thread _Thread;
+            public SynchronizationContext Context;
+
+            public UiThread()
             {
-                if (_Ui == null)
+                var ready = new ManualResetEvent(false);
+                _Thread = new Thread(() =>
                 {
-                    var ready = new ManualResetEvent(false);
-                    new Thread(() =>
-                    {
-                        var control = new Control();
-                        control.CreateControl();
-                        SynchronizationContext.SetSynchronizationContext(_Ui = new UiContext(control));
-                        ready.Set();
-                        Application.Run();
-                    }) { IsBackground = true }.Start();
-                    ready.WaitOne();
-                }
-                return _Ui;
+                    var form = new Form { ShowInTaskbar = false };
+                    form.CreateControl();
+                    SynchronizationContext.SetSynchronizationContext(Context = new UiContext(form));
+                    ready.Set();
+                    Application.Run(form);
+                }) { IsBackground = true };
+                _Thread.Start();
+                ready.WaitOne();
+            }
+
+            public void Dispose()
+            {
+                Context.Send(state =>
+                {
+                    foreach (Form form in Application.OpenForms.OfType<Form>().Where(f => !f.InvokeRequired).ToArray())
+                        form.Close();
+                }, null);
+                _Thread.Join();
             }
         }
 
@@ -66,9 +79,10 @@ namespace Tests.Bridge
             public override void Send(SendOrPostCallback d, object state) { _Control.Invoke(d, state); }
         }
 
-        public BridgeTests(DeviceEmulator emu)
+        public BridgeTests(DeviceEmulator emu, UiThread ui)
         {
             _emu = emu;
+            _ui = ui;
         }
 
         private void Connect(bool tls = false)
@@ -78,7 +92,7 @@ namespace Tests.Bridge
             SwapServerSettings();
             _path = _emu.Plug();
             // Made on a UI thread, as MainForm makes it, so what it posts runs there in order.
-            Ui.Send(state => _dcm = new DeviceConnectionManager(_path.ToUpper(), this, this), null);
+            _ui.Context.Send(state => _dcm = new DeviceConnectionManager(_path.ToUpper(), this, this), null);
             _dcm.UsbConnect();
             Assert.True(SyncServer.WaitFor(() => Told("status True True")));
             // The server's greeting asks the device for its version; its answer, and the host's

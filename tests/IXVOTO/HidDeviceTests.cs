@@ -77,7 +77,8 @@ namespace Tests.IXVOTO
             Emulator.Unplug(path);
             WaitFor(() => { lock (reports) return reports.Count == 3; });
             Assert.Null(reports[2]);
-            Assert.False(device.IsDeviceConnected);
+            // The read thread closes the device after raising null.
+            WaitFor(() => !device.IsDeviceConnected);
         }
 
         [Fact]

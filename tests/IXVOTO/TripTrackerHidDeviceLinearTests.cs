@@ -77,8 +77,8 @@ namespace Tests.IXVOTO
             string path = Plug();
             var device = Open(new TripTrackerHidDeviceLinear(200, 200), path);
             Emulator.Send(path, 1, Bytes(3));
-            Emulator.Flush(path);
-            Assert.True(device.IsDataAvailable);
+            // No handshake: the read thread would answer it with Reset's write OVERLAPPED.
+            WaitFor(() => device.IsDataAvailable);
 
             device.Reset();
             Assert.Equal(new byte[] { 0x02, 0x55, 0x10, 0x00 }, Emulator.ReceivedBytes(path, 0));

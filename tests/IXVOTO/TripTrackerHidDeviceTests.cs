@@ -28,11 +28,13 @@ namespace Tests.IXVOTO
             string path = Plug();
             var device = Open(new TripTrackerHidDevice(200), path);
             var raised = new List<int[]>();
-            device.RTSPacketMismatch += (previous, current) => raised.Add(new[] { previous, current });
+            device.RTSPacketMismatch += (previous, current) => { lock (raised) raised.Add(new[] { previous, current }); };
 
             Emulator.Flush(path);
             Emulator.Send(path, 0, Bytes(100));
             Emulator.Flush(path);
+            // Raised after the handshake is answered.
+            WaitFor(() => { lock (raised) return raised.Count > 0; });
             Assert.Equal(new[] { new[] { 1, 4 } }, raised);
         }
 
