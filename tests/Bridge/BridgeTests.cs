@@ -226,9 +226,14 @@ namespace Tests.Bridge
             // not, the last 2 reach 10.
             _server.Command("send SetTransferDetails 01 00 0000000A \"Downloading\"");
             Assert.Equal(new byte[] { 0 }, Await(0xF3));
-            foreach (int n in new[] { 4, 4, 4, 2 })
-                _server.Send(0xFD, new byte[n]);
-            Assert.True(SyncServer.WaitFor(() => Told("progress False 10/10 ")));
+            // Each chunk waits for the progress before it, as what is shown is read when the UI
+            // thread runs it.
+            Assert.True(SyncServer.WaitFor(() => Told("progress False 0/10 Downloading")));
+            foreach (var chunk in new[] { Tuple.Create(4, "4/10 "), Tuple.Create(4, "8/10 "), Tuple.Create(4, "8/10 "), Tuple.Create(2, "10/10 ") })
+            {
+                _server.Send(0xFD, new byte[chunk.Item1]);
+                Assert.True(SyncServer.WaitFor(() => Told("progress False " + chunk.Item2)));
+            }
             Assert.Equal(new[] { "progress False 0/10 Downloading", "progress False 4/10 ", "progress False 8/10 ", "progress False 10/10 " },
                 _told.Where(t => t.StartsWith("progress")));
             // Upload of 3 bytes from the device's data channel.
