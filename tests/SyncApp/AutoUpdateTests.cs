@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using SyncApp;
+using Tests.Helpers;
 using SyncApp.Logging;
 using Xunit;
 
@@ -20,22 +21,13 @@ namespace Tests.SyncApp
             public void Log(LogLevel logLevel, string message, byte[] data) { Log(logLevel, message); }
         }
 
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         /// <summary>
         /// Points UpdateAddress at a loopback address answering with content (nothing listens when
         /// content is null), runs a check as the user would and returns what was logged.
         /// </summary>
         private static string Check(string content)
         {
-            string address = string.Format("http://127.0.0.1:{0}/version.txt", FreePort());
+            string address = string.Format("http://127.0.0.1:{0}/version.txt", Ports.Free());
             var settings = global::SyncApp.Properties.Settings.Default;
             object before = settings["UpdateAddress"];
             var log = new RecordingLog();

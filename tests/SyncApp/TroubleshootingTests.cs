@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using SyncApp;
+using Tests.Helpers;
 using Xunit;
 
 namespace Tests.SyncApp
@@ -22,15 +23,6 @@ namespace Tests.SyncApp
         private static object Get(object o, string name)
         {
             return o.GetType().GetProperty(name, Any).GetValue(o);
-        }
-
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
 
         /// <summary>
@@ -55,7 +47,7 @@ namespace Tests.SyncApp
             var sync = new TcpListener(IPAddress.Loopback, 0);
             try
             {
-                int webPort = FreePort();
+                int webPort = Ports.Free();
                 web.Prefixes.Add(string.Format("http://+:{0}/", webPort));
                 web.Start();
                 Task.Run(() => { while (true) { var c = web.GetContext(); c.Response.StatusCode = 200; c.Response.Close(); } });
@@ -70,7 +62,7 @@ namespace Tests.SyncApp
                                 client.GetStream().Write(new byte[] { 0x02, 0x00, 0x00, 0x00, 0x03 }, 0, 5);
                 });
                 stored["ServerName"] = server == Server.Unresolvable ? "nosuchhost.invalid" : "localhost";
-                stored["ServerPort"] = server == Server.Refuses ? FreePort() : ((IPEndPoint)sync.LocalEndpoint).Port;
+                stored["ServerPort"] = server == Server.Refuses ? Ports.Free() : ((IPEndPoint)sync.LocalEndpoint).Port;
                 stored["ProxyType"] = 0;
                 typeof(Settings).TypeInitializer.Invoke(null, null);
                 network.SetValue(null, server != Server.NoNetwork);
