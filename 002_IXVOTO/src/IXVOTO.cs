@@ -404,6 +404,8 @@ namespace IXVOTO
         private IntPtr _hWriteEvent = IntPtr.Zero;
         private NativeOverlapped _OverlappedWrite;
         private IntPtr _pOverlappedWrite = IntPtr.Zero;
+        // Writers share the OVERLAPPED and its event, so one write runs at a time.
+        private readonly object _WriteLock = new object();
         private SafeFileHandle _hFileWrite = null;
 
 
@@ -543,6 +545,7 @@ namespace IXVOTO
             PrepareForWriting();
 
             GCHandle myData = new GCHandle();
+            Monitor.Enter(_WriteLock);
             try
             {
                 // Pinned because the OS reads the buffer after WriteFile returns, while the write
@@ -605,6 +608,7 @@ namespace IXVOTO
             {
                 if (myData.IsAllocated)
                     myData.Free();
+                Monitor.Exit(_WriteLock);
             }
         }
 

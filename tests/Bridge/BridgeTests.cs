@@ -96,8 +96,7 @@ namespace Tests.Bridge
             _dcm.UsbConnect();
             Assert.True(SyncServer.WaitFor(() => Told("status True True")));
             // The server's greeting asks the device for its version; its answer, and the host's
-            // answer to the handshake that follows the reset, end the start (a write of a test
-            // meeting that answer can time out: IXVOTO's writers share one OVERLAPPED).
+            // answer to the handshake that follows the reset, end the start.
             Await(0x11);
             Assert.True(SyncServer.WaitFor(() => _emu.Received(_path).Count(r => r[1] == 0) >= 2));
         }

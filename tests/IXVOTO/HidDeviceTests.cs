@@ -97,6 +97,25 @@ namespace Tests.IXVOTO
         }
 
         [Fact]
+        public void WritesFromTwoThreadsAllComplete()
+        {
+            // As the read thread answers a handshake while the pump writes a message.
+            string path = Plug();
+            HidDevice device = Open(new HidDevice(), path);
+            int failed = 0;
+            var writers = Enumerable.Range(0, 2).Select(i => new Thread(() =>
+            {
+                for (int j = 0; j < 50; j++)
+                    if (!device.WriteOutputReport(new byte[65], 1000))
+                        Interlocked.Increment(ref failed);
+            })).ToList();
+            writers.ForEach(t => t.Start());
+            writers.ForEach(t => t.Join());
+            Assert.Equal(0, failed);
+            Assert.Equal(100, Emulator.Received(path).Count);
+        }
+
+        [Fact]
         public void WriteTimesOutWhenTheDeviceTakesNothing()
         {
             string path = Plug();

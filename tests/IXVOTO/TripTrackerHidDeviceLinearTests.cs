@@ -77,7 +77,6 @@ namespace Tests.IXVOTO
             string path = Plug();
             var device = Open(new TripTrackerHidDeviceLinear(200, 200), path);
             Emulator.Send(path, 1, Bytes(3));
-            // No handshake: the read thread would answer it with Reset's write OVERLAPPED.
             WaitFor(() => device.IsDataAvailable);
 
             device.Reset();
