@@ -66,8 +66,8 @@ namespace GARNOTIA.Security.SSPI {
 				return;
 			}
 			
-			// clean up unmanaged resources
-			ret = DeleteSecurityContext(contextHandle);
+			// clean up unmanaged resources; zero halves mean there is no context to delete
+			ret = (contextHandle->dwLower == 0 && contextHandle->dwUpper == 0) ? 0 : DeleteSecurityContext(contextHandle);
 			// The memory is freed and the pointer cleared before the result is checked, so a
 			// failed delete still releases it and a later call returns early at the null check.
 			Marshal.FreeHGlobal((IntPtr)contextHandle);

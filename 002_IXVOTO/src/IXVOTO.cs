@@ -136,6 +136,7 @@ namespace IXVOTO
             {
                 m_Reading = false;
                 m_DataQueue.Clear();
+                m_BytesReadFromFirstMessage = 0;
                 // Wakes any blocked Read, which then returns 0 because the queue is empty.
                 System.Threading.Monitor.PulseAll(m_DataQueue);
             }
@@ -179,7 +180,7 @@ namespace IXVOTO
             if (!m_Device.IsDeviceConnected)
                 throw new IOException("Underlying stream closed. Device not connected.");
 
-            // The whole buffer is written.
+            // count bytes from offset are written.
             byte[] abData = new byte[m_Device.OutputReportLength];
             // Byte 0 is the report ID slot and is always sent as 0.
             abData[0] = 0;
@@ -193,7 +194,7 @@ namespace IXVOTO
             if (maxPacketData > 63)
                 throw new Exception("Data payload exceeds maximum[63].");
 
-            int bytesToSend = buffer.Length;
+            int bytesToSend = count;
             int iPackets = 0;
 
             // Break it down into packets and send.
@@ -209,13 +210,13 @@ namespace IXVOTO
                 abData[1] = (byte)(streamData | packetSize);
                 // The source offset counts whole packets, because every packet but the last is
                 // full.
-                Array.Copy(buffer, maxPacketData * iPackets, abData, 2, packetSize);
+                Array.Copy(buffer, offset + maxPacketData * iPackets, abData, 2, packetSize);
                 // Send
                 if (!m_Device.WriteOutputReport(abData, m_WriteTimeout))
                 {
                     // Packets sent before the failure have already reached the device; the message
                     // reports how many.
-                    throw new IOException(string.Format("Could not write data. Sent {0} packets equating to {1} bytes.", iPackets, buffer.Length - bytesToSend));
+                    throw new IOException(string.Format("Could not write data. Sent {0} packets equating to {1} bytes.", iPackets, count - bytesToSend));
                 }
 
                 iPackets++;
@@ -309,6 +310,8 @@ namespace IXVOTO
             lock (m_DataQueue)
             {
                 m_DataQueue.Clear();
+                // Wakes any blocked Read, which then returns 0 because the queue is empty.
+                System.Threading.Monitor.PulseAll(m_DataQueue);
             }
             base.Close();
         }
@@ -581,9 +584,8 @@ namespace IXVOTO
                     {
                         case FileIO.WAIT_OBJECT_0:
                             //signalled, get the results
-                            FileIO.GetOverlappedResult(_hFileWrite, _pOverlappedWrite, ref iNumBytesWritten, false);
-
-                            fSuccess = true;
+                            fSuccess = FileIO.GetOverlappedResult(_hFileWrite, _pOverlappedWrite, ref iNumBytesWritten, false)
+                                && iNumBytesWritten == _iOutputReportLength;
                             break;
                         case FileIO.WAIT_TIMEOUT:
                             //didn't get signalled, cancel and check whether the write still completed

@@ -33,12 +33,13 @@ namespace IXVOTO
         private event RTSPacketMismatchDelegate _RTSPacketMismatchEvent;
 
         /// <summary>
-        /// Counts every report received since the last reset, handshakes included.
+        /// Counts every report received since the previous handshake (or the last reset), handshakes
+        /// included.
         /// </summary>
         private int m_RTSPacketCounter;
         /// <summary>
-        /// Holds the value m_RTSPacketCounter had at the previous handshake, or 0 if none has
-        /// arrived since the reset.
+        /// Holds the count of reports up to the previous handshake, or 0 if none has arrived since
+        /// the reset.
         /// </summary>
         private int m_RTSCountSinceLastPacket;
 
@@ -133,8 +134,8 @@ namespace IXVOTO
         }
 
         /// <summary>
-        /// Raises RTSPacketMismatch when the count recorded at the previous handshake differs from
-        /// the current count. Nothing is raised for the first handshake after a reset, because the
+        /// Raises RTSPacketMismatch when the count up to the previous handshake differs from the
+        /// count since it. Nothing is raised for the first handshake after a reset, because the
         /// stored count is still 0.
         /// </summary>
         private void CheckRTSPacketCounters()
@@ -146,6 +147,7 @@ namespace IXVOTO
                 _RTSPacketMismatchEvent(m_RTSCountSinceLastPacket, m_RTSPacketCounter);
             }
             m_RTSCountSinceLastPacket = m_RTSPacketCounter;
+            m_RTSPacketCounter = 0;
         }
 
         public void SendRTSResponse()

@@ -121,6 +121,7 @@ namespace IXVOTO
 
         protected override void OnDataReceived(byte[] data)
         {
+            ++m_RTSPacketCounter;
             // A header byte of 0 (channel 0, length 0) is the device's ready-to-send handshake. It
             // is answered and never queued.
             if (data != null && data[1] == (byte)0)
@@ -186,6 +187,7 @@ namespace IXVOTO
                 _RTSPacketMismatchEvent(this, m_RTSCountSinceLastPacket, m_RTSPacketCounter);
             }
             m_RTSCountSinceLastPacket = m_RTSPacketCounter;
+            m_RTSPacketCounter = 0;
         }
 
         private void QueueData(byte[] data)
@@ -236,7 +238,7 @@ namespace IXVOTO
 
             // handle packages larger than BUF_LEN by breaking up into multiple reports
             // to get around this would require protocol change
-            int len = buffer.Length;
+            int len = count;
             int bufferIndex = 0;    // offset into input buffer
             while (len > 0)
             {
@@ -245,7 +247,7 @@ namespace IXVOTO
                 // report keeps bytes from the previous chunk.
                 messageLen = (byte)Math.Min(len, packageSize);
                 outDataBuf[1] = (byte)(outStreamByte | messageLen);
-                Array.Copy(buffer, packageSize * bufferIndex, outDataBuf, 2, messageLen);
+                Array.Copy(buffer, offset + packageSize * bufferIndex, outDataBuf, 2, messageLen);
                 // write report to device
                 if (!WriteOutputReport(outDataBuf, m_ReportWriteTimeout))
                 {
@@ -253,7 +255,7 @@ namespace IXVOTO
                     // failed write.
                     throw new System.IO.IOException(String.Format("Could not write data. Sent {0} packets equating to {1} bytes.", 
                         bufferIndex, 
-                        buffer.Length - len));
+                        count - len));
                 }
                 ++bufferIndex;
                 len -= Math.Min(len, packageSize);
@@ -345,7 +347,8 @@ namespace IXVOTO
                     // Wait releases the lock while waiting and returns false on timeout.
                     timedOut = !Monitor.Wait(m_DataQueue, m_ReportReadTimeout);
                 }
-                if(m_DataQueue.Count == 0 && timedOut)
+                // Also empty after a pulse when Reset cleared the queue before this Read woke.
+                if(m_DataQueue.Count == 0)
                 {
                     return 0;
                 }
@@ -385,7 +388,7 @@ namespace IXVOTO
 
         /// <summary>
         /// Sends a fixed command on the control channel, then clears the counters and drops all
-        /// queued reports. m_BytesReadFromFirstMessage is left as it is.
+        /// queued reports, with the part already read of the head report.
         /// </summary>
         public void Reset()
         {
@@ -399,6 +402,7 @@ namespace IXVOTO
             lock (m_DataQueue)
             {
                 m_DataQueue.Clear();
+                m_BytesReadFromFirstMessage = 0;
             }
         }
     }

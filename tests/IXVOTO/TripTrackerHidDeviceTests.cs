@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using IXVOTO;
 using Tests.Helpers;
 using Xunit;
@@ -30,12 +32,17 @@ namespace Tests.IXVOTO
             var raised = new List<int[]>();
             device.RTSPacketMismatch += (previous, current) => { lock (raised) raised.Add(new[] { previous, current }); };
 
+            // Reports up to each handshake, that one included: 1, 3, 3, 2.
             Emulator.Flush(path);
             Emulator.Send(path, 0, Bytes(100));
             Emulator.Flush(path);
+            Emulator.Send(path, 0, Bytes(100));
+            Emulator.Flush(path);
+            Emulator.Send(path, 0, Bytes(10));
+            Emulator.Flush(path);
             // Raised after the handshake is answered.
-            WaitFor(() => { lock (raised) return raised.Count > 0; });
-            Assert.Equal(new[] { new[] { 1, 4 } }, raised);
+            WaitFor(() => { lock (raised) return raised.Count > 1; });
+            Assert.Equal(new[] { new[] { 1, 3 }, new[] { 3, 2 } }, raised);
         }
 
         [Fact]
@@ -61,6 +68,21 @@ namespace Tests.IXVOTO
         }
 
         [Fact]
+        public void RecreatingAStreamEndsAReadBlockedOnTheOldOne()
+        {
+            string path = Plug();
+            var device = Open(new TripTrackerHidDevice(200), path);
+            DeviceStreamCompact old = device.DataStream;
+            old.StartReading();
+            var read = Task.Run(() => old.Read(new byte[10], 0, 10));
+            Thread.Sleep(200);
+
+            device.CloseAndRecreateStream(TripTrackerHidDevice.TripTrackerUsbStreamEnum.Data, true);
+            Assert.True(read.Wait(5000));
+            Assert.Equal(0, read.Result);
+        }
+
+        [Fact]
         public void StreamWriteSplitsInto63ByteReports()
         {
             string path = Plug();
@@ -69,6 +91,10 @@ namespace Tests.IXVOTO
             device.DataStream.Write(Bytes(100), 0, 100);
             Assert.Equal(new byte[] { 0x7F, 0x65 }, Emulator.Received(path).Skip(1).Select(r => r[1]));
             Assert.Equal(Bytes(100), Emulator.ReceivedBytes(path, 1));
+
+            // a slice: count bytes from offset
+            device.DataStream.Write(Bytes(100), 30, 5);
+            Assert.Equal(Bytes(100).Concat(Bytes(5, 31)), Emulator.ReceivedBytes(path, 1));
         }
     }
 }

@@ -25,6 +25,12 @@ namespace Tests.SSPI
             public unsafe _SecHandle Handle { get { return *contextHandle; } }
         }
 
+        /// <summary>A context on which no exchange has started: its handle halves are zero.</summary>
+        class Unestablished : Context
+        {
+            public Unestablished(Credential credential) : base(credential) { }
+        }
+
         static byte[] Message(byte type, byte[] body)
         {
             return Encoding.ASCII.GetBytes("STUBSSP\0").Concat(new[] { type }).Concat(body).ToArray();
@@ -99,6 +105,11 @@ namespace Tests.SSPI
             Assert.Equal(0, DeleteSecurityContext(ref handle));
             e = Assert.Throws<SSPIException>(() => context.Dispose());
             Assert.Equal(SEC_E_INVALID_HANDLE, e.ErrorCode);
+
+            // with no context established there is nothing to delete
+            var unestablished = new Unestablished(new ClientCredential(Credential.Package.NTLM));
+            unestablished.Dispose();
+            Assert.Throws<ObjectDisposedException>(() => unestablished.Token);
         }
     }
 }
