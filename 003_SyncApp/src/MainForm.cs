@@ -278,8 +278,12 @@ namespace SyncApp
         private void SetNetworkAvailability(bool isAvailable)
         {
             _NetworkAvailable = isAvailable;
-            foreach (var c in _Devices.Values)
-                c.NetworkAvailabilityChanged(isAvailable);
+            // Under the lock ConnectDevice adds with, as the change comes on another thread.
+            lock (_Devices)
+            {
+                foreach (var c in _Devices.Values)
+                    c.NetworkAvailabilityChanged(isAvailable);
+            }
 
             if (isAvailable)
                 PerformAutoUpdateCheck();      // Is the software up to date?

@@ -169,6 +169,7 @@ namespace SyncApp
             catch (Exception ex)
             {
                 OnExceptionOccured("SC:BeginResolve", "Failed to resolve: " + host, ex);
+                _State = ConnectionStateEnum.NotConnected;
                 OnConnectionStatusChanged(false);
                 // Wakes OpenSynchronously so it does not wait out the full timeout.
                 _ConnectionWaitEvent.Set();
@@ -218,6 +219,7 @@ namespace SyncApp
             catch (Exception ex)
             {
                 OnExceptionOccured("SC:EndBeginResolve", "Failed to resolve: " + _Host, ex);
+                _State = ConnectionStateEnum.NotConnected;
                 OnConnectionStatusChanged(false);
                 _ConnectionWaitEvent.Set();
             }
@@ -431,9 +433,11 @@ namespace SyncApp
         {
             _State = ConnectionStateEnum.NotConnected;
 
-            if (_Socket != null)
+            // Read once, as the receive thread's Close may clear _Socket meanwhile.
+            Socket socket = _Socket;
+            if (socket != null)
             {
-                lock (_Socket)
+                lock (socket)
                 {
                     // Checked again under the lock because another thread may have finished
                     // closing while this one waited.

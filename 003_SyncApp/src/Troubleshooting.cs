@@ -208,6 +208,7 @@ namespace SyncApp
                 }
                 // A background thread does not keep the process alive if the window closes
                 // mid-test.
+                _running = true;
                 _tester = new Thread(DoTest);
                 _tester.IsBackground = true;
                 _tester.Name = "Network Connectivity Tester";
@@ -288,6 +289,7 @@ namespace SyncApp
                     //Test Connection:
 
                     System.IO.Stream syncStream = null;
+                    Socket controlSocket = null;
                     try
                     {
                         OnStatusUpdate("Connecting to sync server...", 4, _totalTests);
@@ -325,7 +327,7 @@ namespace SyncApp
                                 serverEndPoint = new IPEndPoint(proxyIp, proxyUri.Port);
                             }
 
-                            var controlSocket = new Socket(serverEndPoint.AddressFamily, SocketType.Stream, ProtocolType.IP);
+                            controlSocket = new Socket(serverEndPoint.AddressFamily, SocketType.Stream, ProtocolType.IP);
                             controlSocket.Connect(serverEndPoint);
                             if (useProxy)
                             {
@@ -345,6 +347,8 @@ namespace SyncApp
                                 ((SslStream)syncStream).AuthenticateAsClient(Settings.TerminalServerHost);
                                 ((SslStream)syncStream).ReadTimeout = 5000;
                             }
+                            // A server that accepts and sends nothing fails the test after 5 s.
+                            syncStream.ReadTimeout = 5000;
                             SetTest(4, false, "Success.");
                         }
                         catch (Exception ex)
@@ -399,6 +403,11 @@ namespace SyncApp
                         {
                             syncStream.Dispose();
                             syncStream = null;
+                        }
+                        else if (controlSocket != null)
+                        {
+                            // Not yet owned by a stream: the connect or the tunnel failed.
+                            controlSocket.Close();
                         }
                     }
                 }
@@ -544,12 +553,17 @@ namespace SyncApp
             }
             catch (Exception)
             {
+                _SendEmailAfterTest = false;
                 MessageBox.Show("Unfortunately an error occured while collecting the selected information.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
             {
-                System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.Default;
-                this.Enabled = true;
+                // While the test started above runs, the form stays disabled until it completes.
+                if (!_SendEmailAfterTest)
+                {
+                    System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.Default;
+                    this.Enabled = true;
+                }
             }
         }
 

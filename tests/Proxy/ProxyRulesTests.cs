@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -85,6 +86,26 @@ namespace Tests.Proxy
             string expected = qop == null ? Md5(ha1 + ":n1:" + ha2) : Md5(string.Join(":", ha1, "n1", "00000001", fields["cnonce"], qop, ha2));
             Assert.Equal(qop, fields.ContainsKey("qop") ? fields["qop"] : null);
             Assert.Equal(expected, fields["response"]);
+        }
+
+        [Theory]
+        [InlineData("NTLM")]
+        [InlineData("Negotiate")]
+        public void ConcurrentChallengesForOneSpnEachGetTheFirstToken(string scheme)
+        {
+            var response = new HttpResponse(Encoding.ASCII.GetBytes("HTTP/1.1 407 X\r\nProxy-Authenticate: " + scheme + "\r\n\r\n"),
+                new Uri("http://127.0.0.1:3128/"), "CONNECT");
+            var messages = new ConcurrentBag<string>();
+            Parallel.For(0, 200, i => messages.Add(MyAuthenticationManager.Authenticate(response, null).Message));
+            Assert.Equal(200, messages.Count);
+            Assert.All(messages, m => Assert.StartsWith(scheme + " ", m));
+        }
+
+        [Fact]
+        public void TargetUriKeepsAUriAndMakesOneOfAHostName()
+        {
+            Assert.Equal(new Uri("http://sync.example/a"), ProxyInfo.MakeUri("http://sync.example/a", 4433));
+            Assert.Equal(new Uri("https://httpsync.example:4433/"), ProxyInfo.MakeUri("httpsync.example", 4433));
         }
 
         [Theory]

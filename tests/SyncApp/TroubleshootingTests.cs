@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using SyncApp;
@@ -16,7 +17,7 @@ namespace Tests.SyncApp
     [Collection("Settings")]
     public class TroubleshootingTests
     {
-        public enum Server { NoNetwork, Unresolvable, Refuses, SendsNothing, Answers }
+        public enum Server { NoNetwork, Unresolvable, Refuses, SendsNothing, Silent, Answers }
 
         private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
@@ -28,13 +29,14 @@ namespace Tests.SyncApp
         /// <summary>
         /// Runs the network tester's six steps as Start Test does, with www.google.com led to a web
         /// server here by stubs/hosts.c and the sync server played by a listener that answers with an
-        /// empty message, closes at once, or is not there.
+        /// empty message, closes at once, holds the connection without a word, or is not there.
         /// </summary>
         [Theory]
         [InlineData(Server.NoNetwork, 0, "No network connection available")]
         [InlineData(Server.Unresolvable, 3, "Failed to look up DNS entry[nosuchhost.invalid]")]
         [InlineData(Server.Refuses, 4, "Failed to connect to sync server. Error:")]
         [InlineData(Server.SendsNothing, 5, "Failed, no data received.")]
+        [InlineData(Server.Silent, 5, "Failed to connect to sync server. Error:")]
         [InlineData(Server.Answers, 6, null)]
         public void StepsRunInOrderAndStopAtTheFirstFailure(Server server, int failedStep, string message)
         {
@@ -60,6 +62,8 @@ namespace Tests.SyncApp
                         using (var client = sync.AcceptTcpClient())
                             if (server == Server.Answers)
                                 client.GetStream().Write(new byte[] { 0x02, 0x00, 0x00, 0x00, 0x03 }, 0, 5);
+                            else if (server == Server.Silent)
+                                Thread.Sleep(15000);
                 });
                 stored["ServerName"] = server == Server.Unresolvable ? "nosuchhost.invalid" : "localhost";
                 stored["ServerPort"] = server == Server.Refuses ? Ports.Free() : ((IPEndPoint)sync.LocalEndpoint).Port;
@@ -69,7 +73,17 @@ namespace Tests.SyncApp
 
                 var form = (MainForm)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(MainForm));
                 object tester = Activator.CreateInstance(typeof(Troubleshooting).GetNestedType("NetworkTester", Any), form);
-                tester.GetType().GetMethod("DoTest").Invoke(tester, null);
+                if (server == Server.Silent)
+                {
+                    // as Start Test runs it, on its own thread; a second start meanwhile is refused
+                    MethodInfo start = tester.GetType().GetMethod("Start");
+                    start.Invoke(tester, null);
+                    var again = Assert.Throws<TargetInvocationException>(() => start.Invoke(tester, null));
+                    Assert.Equal("Network test already running.", again.InnerException.Message);
+                    ((Thread)tester.GetType().GetField("_tester", Any).GetValue(tester)).Join();
+                }
+                else
+                    tester.GetType().GetMethod("DoTest").Invoke(tester, null);
 
                 var tests = (Array)Get(tester, "Tests");
                 for (int i = 0; i < tests.Length; i++)

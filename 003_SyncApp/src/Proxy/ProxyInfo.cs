@@ -158,7 +158,7 @@ namespace SyncApp.Proxy
         internal static Uri MakeUri(string host, int port)
         {
             string uri = null;
-            if (host.StartsWith("http", StringComparison.InvariantCultureIgnoreCase))
+            if (host.StartsWith("http://", StringComparison.InvariantCultureIgnoreCase) || host.StartsWith("https://", StringComparison.InvariantCultureIgnoreCase))
             {
                 uri = host;
             }

@@ -69,7 +69,7 @@ namespace SyncApp.Proxy.Authentication
             // wins, so auth-int beats auth. A single value is kept as sent.
             if (qop != null && qop.IndexOf(',') > -1)
             {
-                string[] values = qop.Split(',');
+                string[] values = Array.ConvertAll(qop.Split(','), v => v.Trim());
                 qop = null;
 
                 for (int i = 0; i < s_QOPS.Length; i++)

@@ -93,7 +93,7 @@ namespace SyncApp.Proxy.Authentication
                 {
                     HttpHeader header = HttpHeader.Load(data, idx, next - idx - (hasCR ? 1 : 0));
 
-                    cnt -= (next - idx) + (hasCR ? 1 : 0);
+                    cnt -= (next - idx) + 1;
                     idx = next + 1;
 
                     this.Headers.Add(header);

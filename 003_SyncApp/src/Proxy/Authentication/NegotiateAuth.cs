@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Globalization;
+using System.Runtime.CompilerServices;
 using GARNOTIA.Security.SSPI;
 using SyncApp.Logging;
 using SyncApp.Proxy.Authentication;
@@ -72,6 +73,9 @@ namespace SyncApp.Proxy.Authentication
 
         #region IAuthenticationModule Members
 
+        // One call at a time: the look-up, replacement and use of the SPN's context must not
+        // interleave with another request's.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public Authorization Authenticate(string challange, HttpResponse response, ICredentials credentials,
             MyAuthenticationManager.AuthenticationData authData)
         {
