@@ -111,6 +111,59 @@ namespace Tests.SyncApp
             }
         }
 
+        /// <summary>Closes the next message box with this caption, as its OK button does.</summary>
+        private static bool CloseMessageBox(string caption)
+        {
+            for (int i = 0; i < 100; i++, Thread.Sleep(100))
+                foreach (Form f in Application.OpenForms)
+                    if (f.GetType().Name == "MessageBoxForm" && f.Visible && f.Text == caption)
+                    {
+                        f.Invoke((Action)f.Close);
+                        return true;
+                    }
+            return false;
+        }
+
+        [Fact]
+        public void CopyWithTestResultsStartsTheTestAndLeavesTheFormDisabled()
+        {
+            FieldInfo network = typeof(MainForm).GetField("_NetworkAvailable", Any);
+            object wasAvailable = network.GetValue(null);
+            network.SetValue(null, false);
+            var main = (MainForm)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(MainForm));
+            Troubleshooting form = null;
+            bool? enabledAfterCopy = null;
+            var ui = new Thread(() =>
+            {
+                form = new Troubleshooting(main); // "Test results" is ticked
+                // the run reports nowhere, so that it ends without the window (and never enables it)
+                object tester = typeof(Troubleshooting).GetField("_tester", Any).GetValue(form);
+                foreach (string name in new[] { "StatusUpdate", "TestCompleted" })
+                    tester.GetType().GetField(name, Any).SetValue(tester, null);
+                form.Shown += delegate
+                {
+                    typeof(Troubleshooting).GetMethod("btnSendEmail_Click", Any).Invoke(form, new object[] { null, null });
+                    enabledAfterCopy = form.Enabled;
+                };
+                Application.Run(form);
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            try
+            {
+                Assert.True(CloseMessageBox("Warning")); // the test is started first
+                Assert.True(SpinWait.SpinUntil(() => enabledAfterCopy.HasValue, 10000));
+                Assert.False(enabledAfterCopy); // until the test has ended
+            }
+            finally
+            {
+                network.SetValue(null, wasAvailable);
+                if (form != null)
+                    form.Invoke((Action)form.Close);
+                ui.Join(10000);
+            }
+        }
+
         [Fact]
         public void CopiedHtmlHeaderOffsetsPointAtTheMarkup()
         {
