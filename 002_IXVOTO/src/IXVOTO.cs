@@ -545,12 +545,13 @@ namespace IXVOTO
             if (abData.Length != _iOutputReportLength)
                 return false;
 
-            PrepareForWriting();
-
             GCHandle myData = new GCHandle();
             Monitor.Enter(_WriteLock);
             try
             {
+                // Under the lock, so that two first writes do not both make the OVERLAPPED.
+                PrepareForWriting();
+
                 // Pinned because the OS reads the buffer after WriteFile returns, while the write
                 // is pending.
                 myData = GCHandle.Alloc(abData, GCHandleType.Pinned);
