@@ -159,7 +159,7 @@ namespace Tests.SyncApp
             {
                 network.SetValue(null, wasAvailable);
                 if (form != null)
-                    form.Invoke((Action)form.Close);
+                    form.Invoke((Action)(() => { form.Enabled = true; form.Close(); })); // mono keeps a disabled window open
                 ui.Join(10000);
             }
         }
