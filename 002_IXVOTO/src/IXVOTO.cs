@@ -180,7 +180,7 @@ namespace IXVOTO
             if (!m_Device.IsDeviceConnected)
                 throw new IOException("Underlying stream closed. Device not connected.");
 
-            // count bytes from offset are written.
+            // Writes count bytes, starting at offset.
             byte[] abData = new byte[m_Device.OutputReportLength];
             // Byte 0 is the report ID slot and is always sent as 0.
             abData[0] = 0;
