@@ -35,6 +35,17 @@ namespace Tests.IXVOTO
             return device;
         }
 
+        /// <summary>A handshake, then for each count that many bytes on the channel and a handshake.</summary>
+        protected void SendBetweenHandshakes(string path, int channel, params int[] counts)
+        {
+            Emulator.Flush(path);
+            foreach (int count in counts)
+            {
+                Emulator.Send(path, channel, Bytes(count));
+                Emulator.Flush(path);
+            }
+        }
+
         protected static void WaitFor(Func<bool> condition)
         {
             Assert.True(SpinWait.SpinUntil(condition, 5000));

@@ -125,13 +125,7 @@ namespace Tests.IXVOTO
             device.RTSPacketMismatch += (sender, previous, current) => { lock (raised) raised.Add(new[] { previous, current }); };
 
             // Reports up to each handshake, that one included: 1, 2, 2, 3.
-            Emulator.Flush(path);
-            Emulator.Send(path, 1, Bytes(3));
-            Emulator.Flush(path);
-            Emulator.Send(path, 1, Bytes(3));
-            Emulator.Flush(path);
-            Emulator.Send(path, 1, Bytes(100));
-            Emulator.Flush(path);
+            SendBetweenHandshakes(path, 1, 3, 3, 100);
             WaitFor(() => { lock (raised) return raised.Count > 1; });
             Assert.Equal(new[] { new[] { 1, 2 }, new[] { 2, 3 } }, raised);
         }

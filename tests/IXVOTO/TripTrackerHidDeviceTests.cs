@@ -33,13 +33,7 @@ namespace Tests.IXVOTO
             device.RTSPacketMismatch += (previous, current) => { lock (raised) raised.Add(new[] { previous, current }); };
 
             // Reports up to each handshake, that one included: 1, 3, 3, 2.
-            Emulator.Flush(path);
-            Emulator.Send(path, 0, Bytes(100));
-            Emulator.Flush(path);
-            Emulator.Send(path, 0, Bytes(100));
-            Emulator.Flush(path);
-            Emulator.Send(path, 0, Bytes(10));
-            Emulator.Flush(path);
+            SendBetweenHandshakes(path, 0, 100, 100, 10);
             // Raised after the handshake is answered.
             WaitFor(() => { lock (raised) return raised.Count > 1; });
             Assert.Equal(new[] { new[] { 1, 3 }, new[] { 3, 2 } }, raised);
