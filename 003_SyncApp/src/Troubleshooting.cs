@@ -345,9 +345,9 @@ namespace SyncApp
                                 // finally block therefore releases everything.
                                 syncStream = new SslStream(syncStream, false);
                                 ((SslStream)syncStream).AuthenticateAsClient(Settings.TerminalServerHost);
-                                ((SslStream)syncStream).ReadTimeout = 5000;
                             }
-                            // A server that accepts and sends nothing fails the test after 5 s.
+                            // With or without SSL, a server that accepts and sends nothing fails
+                            // the test after 5 s.
                             syncStream.ReadTimeout = 5000;
                             SetTest(4, false, "Success.");
                         }
