@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -114,14 +115,12 @@ namespace Tests.SyncApp
         /// <summary>Closes the next message box with this caption, as its OK button does.</summary>
         private static bool CloseMessageBox(string caption)
         {
-            for (int i = 0; i < 100; i++, Thread.Sleep(100))
-                foreach (Form f in Application.OpenForms)
-                    if (f.GetType().Name == "MessageBoxForm" && f.Visible && f.Text == caption)
-                    {
-                        f.Invoke((Action)f.Close);
-                        return true;
-                    }
-            return false;
+            Form box = null;
+            if (!SyncServer.WaitFor(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f =>
+                    f.GetType().Name == "MessageBoxForm" && f.Visible && f.Text == caption)) != null))
+                return false;
+            box.Invoke((Action)box.Close);
+            return true;
         }
 
         [Fact]
