@@ -6,14 +6,14 @@
 set -e
 cd "$(dirname "$0")"
 ROOT=$PWD
-APP=003_SyncApp/bin/Debug/net48/SyncApp.exe
+APP=SyncApp/bin/Debug/net48/SyncApp.exe
 
 if [ -z "$DISPLAY" ]; then
     echo "start.sh: no X display (DISPLAY is not set); see README, Start." >&2
     exit 1
 fi
 
-if [ ! -f "$APP" ] || [ -n "$(find 00[123]_* -newer "$APP" -type f -not -path '*/bin/*' \
+if [ ! -f "$APP" ] || [ -n "$(find GARNOTIA.Security IXVOTO SyncApp -newer "$APP" -type f -not -path '*/bin/*' \
         -not -path '*/obj/*' -print -quit)" ]; then
     make build
 else
@@ -43,7 +43,7 @@ if ! python3 stubs/triptracker.py list >/dev/null 2>&1; then
 fi
 
 # --- START HOOKS: the stand-ins below are started here, each only if not already running, with
-# its stop command added to STOP; the settings (003_SyncApp/app.config) point at them. ---
+# its stop command added to STOP; the settings (SyncApp/app.config) point at them. ---
 # www.google.com (Troubleshooting's web steps) leads to the website stand-in (stubs/hosts.c):
 export LD_PRELOAD="$ROOT/stubs/bin/libhosts.so" STUB_HOSTS=www.google.com=127.0.0.1 STUB_HTTP_PORT=48622
 # sync server stand-in (localhost:48620, ServerName/ServerPort/UseSSL):
