@@ -42,7 +42,7 @@ namespace IXVOTO
         public DeviceStreamCompact(HidDevice device, byte streamId, int readTimeout, int writeTimeout, bool immediatelyStartReading)
         {
             // The id must fit in the two high bits of the header byte.
-            if (streamId > (byte)3)
+            if (streamId > 3)
                 throw new ArgumentException("Stream Id exceeds maximum value of 3.", "streamId");
             // 65 bytes is report ID + header + 63 payload bytes, the largest payload the six-bit
             // field can describe.
@@ -756,7 +756,7 @@ namespace IXVOTO
                 // SetBufferSizeToMaximum; with 65-byte reports that is 33,280 bytes. The size is
                 // fixed at first use, after OpenDevice has set the report length. Close resets the
                 // handle so a reopened device gets a new buffer.
-                _pReadData = Marshal.AllocHGlobal(((_iInputReportLength * 512)));                
+                _pReadData = Marshal.AllocHGlobal(_iInputReportLength * 512);                
                 _pOverlappedRead = Marshal.AllocHGlobal(Marshal.SizeOf(_OverlappedRead));
 
                 _OverlappedRead.OffsetLow = 0;
@@ -781,7 +781,7 @@ namespace IXVOTO
             fSuccess = FileIO.ReadFile(
                    _hFileRead,
                    _pReadData,
-                   ((_iInputReportLength * 512)),
+                   _iInputReportLength * 512,
                    IntPtr.Zero,
                    _pOverlappedRead
             );
@@ -1136,7 +1136,7 @@ namespace IXVOTO
                 // not of the buffer. On 32-bit that is the 4-byte field plus one character (6 with
                 // Unicode). On 64-bit it is 8 because of struct padding. A wrong value makes the
                 // second call fail.
-                Marshal.WriteInt32(pDetailsData, ((IntPtr.Size == 4) ? ((4 + (Marshal.SystemDefaultCharSize))) : 8));
+                Marshal.WriteInt32(pDetailsData, IntPtr.Size == 4 ? 4 + Marshal.SystemDefaultCharSize : 8);
 
                 bool detailEnum = SetupDiGetDeviceInterfaceDetail(
                     hDeviceInfoSet,
@@ -1153,7 +1153,7 @@ namespace IXVOTO
                 }
 
                 // DevicePath follows the 4-byte cbSize field, so the string starts at offset 4.
-                IntPtr pToDevicePath = new IntPtr((pDetailsData.ToInt64() + 4));
+                IntPtr pToDevicePath = new IntPtr(pDetailsData.ToInt64() + 4);
 
                 return Marshal.PtrToStringAuto(pToDevicePath);
             }

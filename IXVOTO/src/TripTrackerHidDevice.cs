@@ -41,7 +41,7 @@ namespace IXVOTO
         /// Holds the count of reports up to the previous handshake, or 0 if none has arrived since
         /// the reset.
         /// </summary>
-        private int m_RTSCountSinceLastPacket;
+        private int m_RTSPreviousPacketCount;
 
         private DeviceStreamCompact[] m_Streams;
         
@@ -76,20 +76,20 @@ namespace IXVOTO
             if (!Enum.IsDefined(typeof(TripTrackerUsbStreamEnum), streamId))
                 throw new ArgumentException("Invalid stream id.", "streamId");
 
-            DeviceStreamCompact v = m_Streams[(int)streamId];
-            if (v != null)
+            DeviceStreamCompact stream = m_Streams[(int)streamId];
+            if (stream != null)
             {
                 // The slot is cleared before Close so the stream getters never hand out a stream
                 // that is being closed.
                 m_Streams[(int)streamId] = null;
-                v.Close();
+                stream.Close();
             }
 
             // make a new stream
-            v = new DeviceStreamCompact(this, (byte)streamId, 60000, 60000, startReading);
-            m_Streams[(int)streamId] = v;
+            stream = new DeviceStreamCompact(this, (byte)streamId, 60000, 60000, startReading);
+            m_Streams[(int)streamId] = stream;
 
-            return v;
+            return stream;
         }
 
         public override bool OpenDevice(string devicePath)
@@ -100,13 +100,13 @@ namespace IXVOTO
         public bool OpenDevice(string devicePath, bool startReading)
         {
             // we aren't restarting the read thread yet; call StartReadingInputReports
-            bool v = base.OpenDevice(devicePath);
-            if (v)
+            bool opened = base.OpenDevice(devicePath);
+            if (opened)
             {
                 if(startReading)
                     StartReadingInputReports();
             }
-            return v;
+            return opened;
         }
 
         public void StartReadingInputReports()
@@ -130,7 +130,7 @@ namespace IXVOTO
         private void ResetRTSCounters()
         {
             m_RTSPacketCounter = 0;
-            m_RTSCountSinceLastPacket = 0;
+            m_RTSPreviousPacketCount = 0;
         }
 
         /// <summary>
@@ -140,13 +140,13 @@ namespace IXVOTO
         /// </summary>
         private void CheckRTSPacketCounters()
         {
-            if (m_RTSCountSinceLastPacket > 0 &&
-                m_RTSCountSinceLastPacket != m_RTSPacketCounter &&
+            if (m_RTSPreviousPacketCount > 0 &&
+                m_RTSPreviousPacketCount != m_RTSPacketCounter &&
                 _RTSPacketMismatchEvent != null)
             {
-                _RTSPacketMismatchEvent(m_RTSCountSinceLastPacket, m_RTSPacketCounter);
+                _RTSPacketMismatchEvent(m_RTSPreviousPacketCount, m_RTSPacketCounter);
             }
-            m_RTSCountSinceLastPacket = m_RTSPacketCounter;
+            m_RTSPreviousPacketCount = m_RTSPacketCounter;
             m_RTSPacketCounter = 0;
         }
 
@@ -160,7 +160,7 @@ namespace IXVOTO
             ++m_RTSPacketCounter;
             // A header byte of 0 marks a ready-to-send handshake. It is answered at once and not
             // passed on as data.
-            if (data != null && data[1] == (byte)0)
+            if (data != null && data[1] == 0)
             {
                 SendRTSResponse();
                 CheckRTSPacketCounters();

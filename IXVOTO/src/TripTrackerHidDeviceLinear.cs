@@ -39,7 +39,7 @@ namespace IXVOTO
         byte[] m_RTSResponseBuffer;
 
         int m_RTSPacketCounter;
-        int m_RTSCountSinceLastPacket;
+        int m_RTSPreviousPacketCount;
 
         // stuff for stream interleaving
         int m_BytesReadFromFirstMessage;
@@ -79,13 +79,13 @@ namespace IXVOTO
         public bool OpenDevice(string devicePath, bool startReading)
         {
             // we aren't restarting the read thread yet; call StartReadingInputReports
-            bool v = base.OpenDevice(devicePath);
-            if (v)
+            bool opened = base.OpenDevice(devicePath);
+            if (opened)
             {
                 if (startReading)
                     StartReadingInputReports();
             }
-            return v;
+            return opened;
         }
 
         public void StartReadingInputReports()
@@ -124,7 +124,7 @@ namespace IXVOTO
             ++m_RTSPacketCounter;
             // A header byte of 0 (channel 0, length 0) is the device's ready-to-send handshake. It
             // is answered and never queued.
-            if (data != null && data[1] == (byte)0)
+            if (data != null && data[1] == 0)
             {
                 SendRTSResponse();
                 CheckRTSPacketCounters();
@@ -175,18 +175,18 @@ namespace IXVOTO
         private void ResetRTSCounters()
         {
             m_RTSPacketCounter = 0;
-            m_RTSCountSinceLastPacket = 0;
+            m_RTSPreviousPacketCount = 0;
         }
 
         private void CheckRTSPacketCounters()
         {
-            if (m_RTSCountSinceLastPacket > 0 &&
-                m_RTSCountSinceLastPacket != m_RTSPacketCounter &&
+            if (m_RTSPreviousPacketCount > 0 &&
+                m_RTSPreviousPacketCount != m_RTSPacketCounter &&
                 _RTSPacketMismatchEvent != null)
             {
-                _RTSPacketMismatchEvent(this, m_RTSCountSinceLastPacket, m_RTSPacketCounter);
+                _RTSPacketMismatchEvent(this, m_RTSPreviousPacketCount, m_RTSPacketCounter);
             }
-            m_RTSCountSinceLastPacket = m_RTSPacketCounter;
+            m_RTSPreviousPacketCount = m_RTSPacketCounter;
             m_RTSPacketCounter = 0;
         }
 
@@ -223,7 +223,7 @@ namespace IXVOTO
                 throw new System.IO.IOException("Underlying stream closed. Device not connected.");
 
             byte[] outDataBuf = new byte[OutputReportLength];
-            outDataBuf[0] = (byte)0;
+            outDataBuf[0] = 0;
 
             // Moves the channel into the top 2 bits of the header byte. The chunk length fills the
             // low 6 bits.
