@@ -66,7 +66,7 @@ namespace GARNOTIA.Security.SSPI {
 			this.targetSpn = targetSpn;
 			// The package allocates the output token, freed once it is copied into Token.
 			contextRequest = (UInt32)flags | ISC_REQ_ALLOCATE_MEMORY;
-			initialize(null);
+			CallInitializeSecurityContext(null);
 		}
 
 	#endregion
@@ -78,13 +78,13 @@ namespace GARNOTIA.Security.SSPI {
 			if (contextHandle == null) {
 				throw new ObjectDisposedException(GetType().Name);
 			}
-			initialize(serverToken);
+			CallInitializeSecurityContext(serverToken);
 		}
 
 		/// <summary>
 		/// The first call (no context yet) passes no context and no input; later ones pass both.
 		/// </summary>
-		unsafe private void initialize(byte[] serverToken) {
+		unsafe private void CallInitializeSecurityContext(byte[] serverToken) {
 
 			int ret;
 			UInt32 attributes;

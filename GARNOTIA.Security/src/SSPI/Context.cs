@@ -44,7 +44,7 @@ namespace GARNOTIA.Security.SSPI {
 
 	#region Destructor and Dispose
 
-		private void destruct() {
+		private void ReleaseAll() {
 
 			// clean up managed resources
 			if (credential != null) {
@@ -53,13 +53,12 @@ namespace GARNOTIA.Security.SSPI {
 			credential = null;
 
 			// clean up unmanaged resources
-			_dispose();
+			ReleaseContext();
 		}
 
-		unsafe private void _dispose() {
+		unsafe private void ReleaseContext() {
 
 			int ret;
-			SSPIException ex = null;
 
 			if (contextHandle == null) {
 				disposed = true;
@@ -73,8 +72,7 @@ namespace GARNOTIA.Security.SSPI {
 			Marshal.FreeHGlobal((IntPtr)contextHandle);
 			contextHandle = null;
 			if (ret != 0) {
-				ex = new SSPIException("DeleteSecurityContext failed", ret);
-				throw ex;
+				throw new SSPIException("DeleteSecurityContext failed", ret);
 			}
 			disposed = true;
 		}
@@ -97,8 +95,7 @@ namespace GARNOTIA.Security.SSPI {
 				if (disposed) {
 					throw new ObjectDisposedException(GetType().Name);
 				}
-				StringCollection retVal = null;
-				return retVal;
+				return null;
 			}
 		}
 		
@@ -112,7 +109,6 @@ namespace GARNOTIA.Security.SSPI {
 		}
 
 		public bool ContinueProcessing {
-			[return:MarshalAs(UnmanagedType.U1)]
 			get {
 				if (disposed) {
 					throw new ObjectDisposedException(GetType().Name);
@@ -124,14 +120,14 @@ namespace GARNOTIA.Security.SSPI {
 
 	#region Overrides and Events
 
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)]bool disposing) {
+		protected virtual void Dispose(bool disposing) {
 
 			if (disposing) {
 				// Only the explicit path disposes the credential, which this context takes
 				// ownership of.
-				destruct();
+				ReleaseAll();
 			} else {
-				_dispose();
+				ReleaseContext();
 			}
 		}
 
