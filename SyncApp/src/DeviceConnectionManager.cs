@@ -364,9 +364,9 @@ namespace SyncApp
                                         {
                                             // ExpectedSize here is seconds, not bytes, because the
                                             // progress bar counts down the reset wait. Stream
-                                            // Invalid and IsUpload false must match the calls at
-                                            // 336 and 395 for UpdateTransferDetails to accept
-                                            // them.
+                                            // NotAStream and IsUpload false must match the call
+                                            // below and the one in WaitingForReset for
+                                            // UpdateTransferDetails to accept them.
                                             _TransferDetail = new TransferDetail()
                                             {
                                                 BytesTransferred = 0,
@@ -391,7 +391,7 @@ namespace SyncApp
                                         {
                                             //send to right streamSend message to device
                                             TripTrackerUsbStreamEnum stream = GetTripTrackerStreamEnum((SyncMessageEnum)msg.MessageType);
-                                            // Synchronize carries framed messages and Invalid has
+                                            // Control carries framed messages and NotAStream has
                                             // no stream, so raw data for either is rejected. The
                                             // throw leaves the message queued and resets the
                                             // server connection.
@@ -406,7 +406,7 @@ namespace SyncApp
                                         else
                                         {
                                             // Types below 0xF0 are wrapped in a serial frame and
-                                            // written to the Synchronize stream.
+                                            // written to the Control stream.
                                             SendDeviceMessage(msg.MessageType, msg.Body);
                                         }
                                         break;
@@ -904,21 +904,21 @@ namespace SyncApp
                             // otherwise it is dropped without a reply.
                             if (IsUsbConnected && (_device != null) && (_state == DeviceConnectionStateEnum.Connected))
                             {
-                                SendMessageToDevice((byte)messageType, buffer, bodyStartIndex, bodyLength);
+                                SendMessageToDevice(messageType, buffer, bodyStartIndex, bodyLength);
                             }
                             break;
 
                         case SyncMessageEnum.ReservedData:
                             if (IsUsbConnected && (_device != null) && (_state == DeviceConnectionStateEnum.Connected))
                             {
-                                SendMessageToDevice((byte)messageType, buffer, bodyStartIndex, bodyLength);
+                                SendMessageToDevice(messageType, buffer, bodyStartIndex, bodyLength);
                             }
                             break;
 
                         case SyncMessageEnum.DebugData:
                             if (IsUsbConnected && (_device != null) && (_state == DeviceConnectionStateEnum.Connected))
                             {
-                                SendMessageToDevice((byte)messageType, buffer, bodyStartIndex, bodyLength);
+                                SendMessageToDevice(messageType, buffer, bodyStartIndex, bodyLength);
                             }
                             break;
 
@@ -944,7 +944,7 @@ namespace SyncApp
                     // pump state.
                     if ((_device != null) && IsUsbConnected)
                     {
-                        SendMessageToDevice((byte)messageType, buffer, bodyStartIndex, bodyLength);
+                        SendMessageToDevice(messageType, buffer, bodyStartIndex, bodyLength);
                     }
                 }
                 catch (Exception ex)
@@ -957,7 +957,7 @@ namespace SyncApp
         private void UpdateTransferDetails(TripTrackerUsbStreamEnum stream, int length, bool isUpload, string displayMessage)
         {
             // Only updates matching the current transfer's direction and stream are counted. The
-            // firmware reset wait passes Invalid and false so that it matches the detail created
+            // firmware reset wait passes NotAStream and false so that it matches the detail created
             // for it.
             if ((_TransferDetail != null) &&
                 (_TransferDetail.IsUpload == isUpload) &&
@@ -1092,7 +1092,7 @@ namespace SyncApp
         {
             try
             {
-                SendMessageToServer((byte)messageType, buffer, bodyStartIndex, bodyLength);
+                SendMessageToServer(messageType, buffer, bodyStartIndex, bodyLength);
             }
             catch (Exception ex)
             {
@@ -1191,7 +1191,7 @@ namespace SyncApp
 
 
         /// <summary>
-        /// Returns Invalid for any type without a data stream; callers test for it.
+        /// Returns NotAStream for any type without a data stream; callers test for it.
         /// </summary>
         private static TripTrackerHidDeviceLinear.TripTrackerUsbStreamEnum GetTripTrackerStreamEnum(SyncMessageEnum syncMessage)
         {

@@ -145,8 +145,8 @@ namespace SyncApp
                 if (showOtherWindow)
                 {
                     // Picks whichever of the first two entries is not this process.
-                    int thisProcess = allProcesses[0].Id == currentProcess.Id ? 1 : 0;
-                    IntPtr hWnd = allProcesses[thisProcess].MainWindowHandle;
+                    int otherProcess = allProcesses[0].Id == currentProcess.Id ? 1 : 0;
+                    IntPtr hWnd = allProcesses[otherProcess].MainWindowHandle;
                     // A minimized window must be restored before it can usefully come to the
                     // foreground.
                     if (IsIconic(hWnd))     // the program is minimized

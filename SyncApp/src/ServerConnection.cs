@@ -253,7 +253,8 @@ namespace SyncApp
                     _Socket = new Socket(_IPEndPoint.AddressFamily, SocketType.Stream, ProtocolType.IP);
                 }
 
-                Log(LogLevel.Verbose, String.Format("Connecting to {0}, SSL = {1}", _IPEndPoint, _UseSSL)); _Socket.BeginConnect(_IPEndPoint, EndBeginConnection, null);
+                Log(LogLevel.Verbose, String.Format("Connecting to {0}, SSL = {1}", _IPEndPoint, _UseSSL));
+                _Socket.BeginConnect(_IPEndPoint, EndBeginConnection, null);
             }
             catch (Exception ex)
             {
