@@ -95,7 +95,7 @@ namespace SyncApp
             if (NetworkInterface.GetIsNetworkAvailable())
             {
                 // Has enough time passed since the last check?
-                if ((DateTime.Now - AutoUpdate.LastCheckedForUpdate).TotalMilliseconds >= (((double)_AutoUpdateTimerInterval) * 0.9))
+                if ((DateTime.Now - AutoUpdate.LastCheckedForUpdate).TotalMilliseconds >= _AutoUpdateTimerInterval * 0.9)
                     PerformAutoUpdateCheck();
             }
         }

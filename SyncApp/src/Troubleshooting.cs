@@ -170,7 +170,7 @@ namespace SyncApp
 
             private SynchronizationContext _context;
             private bool _running = false;
-            private Thread _tester;
+            private Thread _thread;
             private TestCase[] _tests;
             private MainForm _mainForm;
             public TestCase[] Tests { get { return _tests; } }
@@ -209,10 +209,10 @@ namespace SyncApp
                 // A background thread does not keep the process alive if the window closes
                 // mid-test.
                 _running = true;
-                _tester = new Thread(DoTest);
-                _tester.IsBackground = true;
-                _tester.Name = "Network Connectivity Tester";
-                _tester.Start();
+                _thread = new Thread(DoTest);
+                _thread.IsBackground = true;
+                _thread.Name = "Network Connectivity Tester";
+                _thread.Start();
             }
             private void SetTest(int id, bool failed, string message)
             {

@@ -81,7 +81,7 @@ namespace Tests.SyncApp
                     start.Invoke(tester, null);
                     var again = Assert.Throws<TargetInvocationException>(() => start.Invoke(tester, null));
                     Assert.Equal("Network test already running.", again.InnerException.Message);
-                    ((Thread)tester.GetType().GetField("_tester", Any).GetValue(tester)).Join();
+                    ((Thread)tester.GetType().GetField("_thread", Any).GetValue(tester)).Join();
                 }
                 else
                     tester.GetType().GetMethod("DoTest").Invoke(tester, null);

@@ -139,8 +139,7 @@ namespace SyncApp.Proxy
                 else
                 {
                     MyAuthenticationManager.LogFormat(LogLevel.Error, "Failed tunnel connection: {0}", ex.Message);
-                    ProxyException newEx = new ProxyException("Could not connect to proxy.", null, ex);
-                    throw newEx;
+                    throw new ProxyException("Could not connect to proxy.", null, ex);
                 }
             }
         }
@@ -285,8 +284,7 @@ namespace SyncApp.Proxy
                     throw;
                 }
 
-                ProxyException newEx = new ProxyException("Could not connect to proxy.", httpResponse, ex);
-                throw newEx;
+                throw new ProxyException("Could not connect to proxy.", httpResponse, ex);
             }
         }
 
@@ -315,8 +313,7 @@ namespace SyncApp.Proxy
                 else
                 {
                     MyAuthenticationManager.LogFormat(LogLevel.Error, "Failed tunnel connection: {0}", ex.Message);
-                    ProxyException newEx = new ProxyException("Could not connect to proxy.", null, ex);
-                    throw newEx;
+                    throw new ProxyException("Could not connect to proxy.", null, ex);
                 }
             }
         }

@@ -63,8 +63,6 @@ namespace SyncApp.Proxy.Authentication
 
             bool stale = string.Compare("true", authData.GetTokenValue("stale") ?? "false", StringComparison.InvariantCultureIgnoreCase) == 0;
 
-            authData.GetTokenValue("qop-options");
-            authData.GetTokenValue("auth-param");
             // With several comma-separated qop values, the first entry of s_QOPS found in the list
             // wins, so auth-int beats auth. A single value is kept as sent.
             if (qop != null && qop.IndexOf(',') > -1)
@@ -204,8 +202,7 @@ namespace SyncApp.Proxy.Authentication
             byte[] buffer = Encoding.Default.GetBytes(rawString);
             string strBin = Encoding.Default.GetString(buffer);
 
-            bool flag = string.Compare(rawString, strBin, false, CultureInfo.InvariantCulture) == 0;
-            if (!flag)
+            if (string.Compare(rawString, strBin, false, CultureInfo.InvariantCulture) != 0)
                 throw new NotSupportedException();
 
             return buffer;

@@ -44,7 +44,7 @@ namespace SyncApp.Proxy.Authentication
         /// </summary>
         protected static void GetNameValue(byte[] data, int index, int count, out string name, out string value)
         {
-            int colonIdx = HttpUtil.FindIndexOf((char)':', data, index, count);
+            int colonIdx = HttpUtil.FindIndexOf(':', data, index, count);
 
             name = Encoding.ASCII.GetString(data, index, colonIdx - index);
             value = Encoding.ASCII.GetString(data, colonIdx + 1, count - (colonIdx - index + 1)).Trim();

@@ -73,7 +73,7 @@ namespace SyncApp.Proxy.Authentication
                 if (next < 0) throw new Exception("Invalid data[3].");
 
                 // the last byte should be with CR?
-                hasCR = data[next - 1] == /*CR*/ (byte)13;
+                hasCR = data[next - 1] == '\r';
 
                 // Whether the status line ends in CR decides, for every later line, whether one
                 // byte before each LF is dropped.
@@ -89,7 +89,7 @@ namespace SyncApp.Proxy.Authentication
                 next = HttpUtil.FindIndexOf('\n', data, idx, cnt);
                 // The loop stops at the blank line, where two LFs are only 1 byte apart (LF) or 2
                 // bytes apart (CRLF).
-                while (true && ((next - previous) > 1 + (hasCR ? 1 : 0)))
+                while ((next - previous) > 1 + (hasCR ? 1 : 0))
                 {
                     HttpHeader header = HttpHeader.Load(data, idx, next - idx - (hasCR ? 1 : 0));
 
