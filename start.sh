@@ -42,8 +42,8 @@ if ! python3 stubs/triptracker.py list >/dev/null 2>&1; then
     echo "More devices: TRIPTRACKER_DIR=$TRIPTRACKER_DIR python3 stubs/triptracker.py plug|unplug DEV|list"
 fi
 
-# --- START HOOKS: the stand-ins below are started here, each only if not already running, with
-# its stop command added to STOP; the settings (SyncApp/app.config) point at them. ---
+# The stand-ins below are started here, each only if not already running, with
+# its stop command added to STOP; the settings (SyncApp/app.config) point at them.
 # www.google.com (Troubleshooting's web steps) leads to the website stand-in (stubs/hosts.c):
 export LD_PRELOAD="$ROOT/stubs/bin/libhosts.so" STUB_HOSTS=www.google.com=127.0.0.1 STUB_HTTP_PORT=48622
 # sync server stand-in (localhost:48620, ServerName/ServerPort/UseSSL):
@@ -86,7 +86,6 @@ if ! (exec 3<>/dev/tcp/127.0.0.1/48622) 2>/dev/null; then
     python3 -m http.server 48622 --bind 127.0.0.1 --directory stubs/website >/dev/null 2>&1 &
     STOP+=("kill $!")
 fi
-# --- END HOOKS ---
 
 # Started through a copy of mono named SyncApp, so that Process.GetProcessesByName("SyncApp")
 # finds a copy that is already running (every plain mono process is named mono-sgen).

@@ -18,12 +18,12 @@ using Xunit;
 namespace Tests.Proxy
 {
     /// <summary>
-    /// The proxy jobs through ProxyTunnel, ProxyInfo and MyAuthenticationManager against the proxy
+    /// Connections through ProxyTunnel, ProxyInfo and MyAuthenticationManager against the proxy
     /// stand-in, the prompt answered through its dialog. The target greets each connection with
     /// one server frame and echoes what it gets next, so a test sees the tunnel carry data.
     /// </summary>
     [Collection("Settings")]
-    public class ProxyJobTests : ILog, IDisposable
+    public class ProxyTunnelTests : ILog, IDisposable
     {
         private static readonly byte[] Greeting = { 0x02, 0x11, 0x00, 0x00, 0x03 };
         private readonly TcpListener _target = new TcpListener(IPAddress.Loopback, 0);
@@ -31,7 +31,7 @@ namespace Tests.Proxy
         private readonly Tuple<Settings.ProxyTypeEnum, string, int> _saved = Tuple.Create(Settings.ProxyType, Settings.ProxyAddress, Settings.ProxyPort);
         private ProxyServer _proxy;
 
-        public ProxyJobTests()
+        public ProxyTunnelTests()
         {
             _target.Start();
             Task.Run(() =>
